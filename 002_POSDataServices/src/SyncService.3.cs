@@ -9,8 +9,6 @@ namespace POS.Data.Services;
 
 public sealed partial class SyncService
 {
-    private readonly IDbContextFactory<PosDbContext> _factory;
-
     /// <summary>
     /// Downloads data from the sync server by license mobile + password, then replaces local DB.
     /// </summary>
@@ -160,7 +158,7 @@ public sealed partial class SyncService
             return ServiceResult.Fail("Auto upload user must be Admin.");
         }
 
-        return Upload(password, user, config, force: false);
+        return Upload(password, user, config, forceFull: false);
     }
 
     private static object BuildCompany(PosDbContext db, DateTime now)

@@ -20,6 +20,18 @@ public sealed partial class SyncService
     private readonly IDbContextFactory<PosDbContext> _factory;
     public SyncService(IDbContextFactory<PosDbContext> factory) { _factory = factory; }
 
+    /// <summary>Batches posted by the current upload.</summary>
+    private int _batchCount;
+
+    private SyncServerClient.BatchResult PostBatch(object payload)
+    {
+        _batchCount++;
+        return SyncServerClient.PostBatch(payload);
+    }
+
+    private static ServiceResult Fail(SyncServerClient.BatchResult result, string stage)
+        => ServiceResult.Fail($"Cloud upload failed ({stage}): {result.Message ?? "no answer from server"}");
+
     /// <summary>Один экземпляр фоновой выгрузки на процесс (App + своё приложение и т.п.).</summary>
     public static bool TryBeginBackgroundUpload()
         => Interlocked.CompareExchange(ref _backgroundUploadRunning, 1, 0) == 0;

@@ -1,0 +1,199 @@
+using POS.Core.Enums;
+
+namespace POS.Core.Models;
+
+public class ServiceResult
+{
+    public bool Success { get; init; }
+    public string Message { get; init; } = "";
+    public int Id { get; init; }
+    public string? No { get; init; }
+
+    public static ServiceResult Ok(string message = "Saved.", int id = 0, string? no = null)
+        => new() { Success = true, Message = message, Id = id, No = no };
+
+    public static ServiceResult Fail(string message) => new() { Success = false, Message = message };
+}
+
+public class SaleLineRequest
+{
+    public int ItemId { get; set; }
+    public int? ItemBatchId { get; set; }
+    public decimal Qty { get; set; }
+    public decimal SaleRate { get; set; }
+    public decimal CostRate { get; set; }
+    public decimal Discount { get; set; }
+    public decimal Amount { get; set; }
+    public string? LineDescription { get; set; }
+}
+
+public class SaleRequest
+{
+    public int? HeldSaleId { get; set; }
+    public int? CustomerId { get; set; }
+    public int? UserId { get; set; }
+    public int? CounterId { get; set; }
+    public decimal Discount { get; set; }
+    public decimal Vat { get; set; }
+    public decimal Paid { get; set; }
+    public PaymentMethod PaymentMethod { get; set; }
+    public SaleStatus Status { get; set; }
+    public decimal LoyaltyPointsToRedeem { get; set; }
+    public List<SaleLineRequest> Lines { get; set; } = new();
+}
+
+public class DashboardSnapshot
+{
+    public decimal TodaySales { get; set; }
+    public int TodayInvoices { get; set; }
+    public decimal MonthSales { get; set; }
+    public decimal MonthProfit { get; set; }
+    public decimal MonthProfitAfterExpense { get; set; }
+    public int ActiveItems { get; set; }
+    public int LowStockCount { get; set; }
+    public int ExpiringCount { get; set; }
+    public int LicenseDaysLeft { get; set; }
+    public decimal Receivable { get; set; }
+    public decimal Payable { get; set; }
+    public decimal CashInHand { get; set; }
+    public decimal CashOpening { get; set; }
+    public decimal CashTodayNet { get; set; }
+    public decimal TodayExpenses { get; set; }
+}
+
+public class DailyTenderTotals
+{
+    public decimal Cash { get; set; }
+    public decimal Card { get; set; }
+    public decimal Mobile { get; set; }
+    public decimal Credit { get; set; }
+    public decimal Other { get; set; }
+    public int InvoiceCount { get; set; }
+    public decimal Total => Cash + Card + Mobile + Credit + Other;
+}
+
+public class DailyCashBookLine
+{
+    public string Section { get; set; } = "";
+    public string Label { get; set; } = "";
+    public decimal Amount { get; set; }
+    public bool IsTotal { get; set; }
+}
+
+public class DailyCashBookReport
+{
+    public DateTime BusinessDate { get; set; }
+    public string BranchCode { get; set; } = "";
+    public decimal Opening { get; set; }
+    public decimal CashInHand { get; set; }
+    public DailyTenderTotals SalesByTender { get; set; } = new();
+    public List<DailyCashBookLine> Lines { get; set; } = new();
+}
+
+public class TodayExpenseRow
+{
+    public int ExpenseId { get; set; }
+    public DateTime Date { get; set; }
+    public string Title { get; set; } = "";
+    public decimal Amount { get; set; }
+    public string Remarks { get; set; } = "";
+}
+
+public class MonthlySalesRow
+{
+    public string InvoiceNo { get; set; } = "";
+    public DateTime SaleDate { get; set; }
+    public string CustomerName { get; set; } = "";
+    public decimal GrandTotal { get; set; }
+}
+
+public class MonthlySalesPageResult
+{
+    public int Total { get; set; }
+    public int Page { get; set; }
+    public int PageSize { get; set; }
+    public decimal MonthTotal { get; set; }
+    public List<MonthlySalesRow> Rows { get; set; } = new();
+}
+
+public class MonthlyExpenseRow
+{
+    public string RefNo { get; set; } = "";
+    public DateTime ExpenseDate { get; set; }
+    public string Title { get; set; } = "";
+    public string Remarks { get; set; } = "";
+    public decimal Amount { get; set; }
+}
+
+public class MonthlyExpensePageResult
+{
+    public int Total { get; set; }
+    public int Page { get; set; }
+    public int PageSize { get; set; }
+    public decimal MonthTotal { get; set; }
+    public List<MonthlyExpenseRow> Rows { get; set; } = new();
+}
+
+public class ProfitLossResult
+{
+    public string Period { get; set; } = "";
+    public decimal TotalSales { get; set; }
+    public decimal SalesReturn { get; set; }
+    public decimal NetSales { get; set; }
+    public decimal CostOfGoodsSold { get; set; }
+    public decimal GrossProfit { get; set; }
+    public decimal Expenses { get; set; }
+    public decimal NetProfit { get; set; }
+}
+
+public class ExpiryRow
+{
+    public string ItemName { get; set; } = "";
+    public string BatchNo { get; set; } = "";
+    public DateTime? ExpiryDate { get; set; }
+    public decimal Qty { get; set; }
+}
+
+public class DueParty
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string? Mobile { get; set; }
+    public decimal Due { get; set; }
+}
+
+public class ReceiptPrintLine
+{
+    public string ItemName { get; set; } = "";
+    public string? Description { get; set; }
+    public decimal Qty { get; set; }
+    public decimal Rate { get; set; }
+    public decimal Amount { get; set; }
+
+    public string DisplayItemName() => string.IsNullOrWhiteSpace(Description) ? ItemName : $"{ItemName} ({Description})";
+}
+
+public class ReceiptPrintJob
+{
+    public int PaperMm { get; set; } = 80;
+    public string ShopName { get; set; } = "";
+    public string? Address { get; set; }
+    public string? Mobile { get; set; }
+    public string? Email { get; set; }
+    public string ThankYou { get; set; } = "";
+    public string DocTitle { get; set; } = "";
+    public string InvoiceNo { get; set; } = "";
+    public DateTime SaleDate { get; set; }
+    public string? CustomerName { get; set; }
+    public string PartyLabel { get; set; } = "Customer";
+    public DateTime? DeliveryDate { get; set; }
+    public List<ReceiptPrintLine> Lines { get; set; } = new();
+    public bool ShowSaleTotals { get; set; } = true;
+    public decimal SubTotal { get; set; }
+    public decimal Discount { get; set; }
+    public decimal Vat { get; set; }
+    public decimal GrandTotal { get; set; }
+    public decimal Paid { get; set; }
+    public decimal Due { get; set; }
+    public decimal Change { get; set; }
+}

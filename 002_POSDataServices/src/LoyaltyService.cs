@@ -1,0 +1,76 @@
+using Microsoft.EntityFrameworkCore;
+using POS.Core.Entities;
+using POS.Core.Models;
+
+namespace POS.Data.Services;
+
+/// <summary>Customer points: earned on completed sales, redeemed as a discount, reversed on returns.</summary>
+public sealed class LoyaltyService
+{
+    private readonly IDbContextFactory<PosDbContext> _factory;
+
+    public LoyaltyService(IDbContextFactory<PosDbContext> factory) => _factory = factory;
+
+    /// <summary>Points not yet expired, as of now.</summary>
+    public static decimal Balance(PosDbContext db, int customerId)
+    {
+        var now = DateTime.Now;
+        return db.LoyaltyLedgers.AsNoTracking()
+            .Where(x => x.CustomerId == customerId && (x.ExpiresAt == null || x.ExpiresAt > now))
+            .Select(x => x.Points).ToList().Sum();
+    }
+
+    /// <summary>
+    /// Sets the sale's redeemed points and amount and its earned points. Returns an error message, or
+    /// null when the sale may go ahead. Points are earned on the amount left after discount and redemption.
+    /// </summary>
+    public string? PrepareSaleLoyalty(PosDbContext db, Sale sale, LoyaltyProgram program, decimal discount, decimal pointsToRedeem)
+    {
+        sale.LoyaltyPointsEarned = 0;
+        sale.LoyaltyPointsRedeemed = 0;
+        sale.LoyaltyRedeemAmount = 0;
+        if (sale.CustomerId is not int customerId)
+            return pointsToRedeem > 0 ? "Select a customer to redeem points." : null;
+
+        var payable = Math.Max(0, sale.SubTotal - discount);
+        if (pointsToRedeem > 0)
+        {
+            if (pointsToRedeem < program.MinimumRedeemPoint)
+                return $"Minimum {program.MinimumRedeemPoint:0.##} points to redeem.";
+            if (program.MaximumRedeemPointPerInvoice > 0 && pointsToRedeem > program.MaximumRedeemPointPerInvoice)
+                return $"At most {program.MaximumRedeemPointPerInvoice:0.##} points per invoice.";
+            if (pointsToRedeem > Balance(db, customerId))
+                return "Customer does not have enough points.";
+            sale.LoyaltyPointsRedeemed = pointsToRedeem;
+            sale.LoyaltyRedeemAmount = Math.Min(payable, Math.Round(pointsToRedeem * program.AmountPerPoint, 2));
+        }
+
+        if (program.PointPerAmount > 0)
+            sale.LoyaltyPointsEarned = Math.Floor((payable - sale.LoyaltyRedeemAmount) / program.PointPerAmount);
+        return null;
+    }
+
+    public void WriteSaleLedger(PosDbContext db, Sale sale, LoyaltyProgram program)
+    {
+        if (sale.CustomerId is not int customerId) return;
+        var now = DateTime.Now;
+        if (sale.LoyaltyPointsRedeemed > 0)
+            db.LoyaltyLedgers.Add(new LoyaltyLedger { CustomerId = customerId, SaleId = sale.SaleId, Date = now, Points = -sale.LoyaltyPointsRedeemed, Remarks = "Redeemed " + sale.InvoiceNo });
+        if (sale.LoyaltyPointsEarned > 0)
+            db.LoyaltyLedgers.Add(new LoyaltyLedger
+            {
+                CustomerId = customerId, SaleId = sale.SaleId, Date = now, Points = sale.LoyaltyPointsEarned,
+                ExpiresAt = program.PointExpiryDays > 0 ? now.AddDays(program.PointExpiryDays) : null,
+                Remarks = "Earned " + sale.InvoiceNo
+            });
+    }
+
+    /// <summary>Takes back the share of earned points that the returned amount stands for.</summary>
+    public void ApplyReturnAdjustments(PosDbContext db, Sale sale, SaleReturn ret)
+    {
+        if (sale.CustomerId is not int customerId || sale.LoyaltyPointsEarned <= 0 || sale.SubTotal <= 0) return;
+        var points = Math.Floor(sale.LoyaltyPointsEarned * Math.Min(1, ret.TotalAmount / sale.SubTotal));
+        if (points <= 0) return;
+        db.LoyaltyLedgers.Add(new LoyaltyLedger { CustomerId = customerId, SaleId = sale.SaleId, Date = DateTime.Now, Points = -points, Remarks = "Return " + ret.ReturnNo });
+    }
+}
