@@ -10,7 +10,7 @@ public sealed class EInvoiceService
 
     public EInvoiceService(IDbContextFactory<PosDbContext> factory) => _factory = factory;
 
-    public static bool IsActive(AppConfiguration config) => config.EinvoiceEnabled;
+    public static bool IsActive(AppConfiguration config) => config.EInvoiceEnabled;
 
     /// <summary>Queues a completed sale for upload when e-invoicing is on.</summary>
     public void EnqueueCompletedSale(int saleId)

@@ -50,6 +50,15 @@ public sealed class TestDb : IDisposable
         return item.ItemId;
     }
 
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
     public void Dispose()
     {
         Services.Dispose();

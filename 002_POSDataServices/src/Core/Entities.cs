@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using POS.Core.Enums;
 
 namespace POS.Core.Entities;
@@ -50,7 +51,12 @@ public class User
     public bool IsOwner { get; set; }
     public bool IsActive { get; set; } = true;
     public bool AllowMobileApp { get; set; }
+    public byte[]? Photo { get; set; }
+    public string? Theme { get; set; }
     public List<UserMenuAccess> MenuAccess { get; set; } = new();
+    /// <summary>The login window's name for the stored password hash.</summary>
+    [NotMapped]
+    public string? LoginPassword => PasswordHash;
 }
 
 public class UserMenuAccess
@@ -67,6 +73,16 @@ public class Counter
     public string InvoiceCode { get; set; } = "";
     public int NextInvoiceNo { get; set; } = 1;
     public int InvoiceYear { get; set; }
+    public bool IsActive { get; set; } = true;
+}
+
+public class Printer
+{
+    public int PrinterId { get; set; }
+    public string PrinterName { get; set; } = "";
+    public PrinterConnectionType PrinterType { get; set; }
+    public PaperSizeMm PaperSize { get; set; } = PaperSizeMm.Mm80;
+    public bool AutoPrint { get; set; }
     public bool IsActive { get; set; } = true;
 }
 
@@ -298,7 +314,8 @@ public class Receipt
 {
     public int ReceiptId { get; set; }
     public DateTime Date { get; set; }
-    public int CustomerId { get; set; }
+    public int? CustomerId { get; set; }
+    public Customer? Customer { get; set; }
     public decimal Amount { get; set; }
     public string? Remarks { get; set; }
     public int? UserId { get; set; }
@@ -308,7 +325,8 @@ public class Payment
 {
     public int PaymentId { get; set; }
     public DateTime Date { get; set; }
-    public int SupplierId { get; set; }
+    public int? SupplierId { get; set; }
+    public Supplier? Supplier { get; set; }
     public decimal Amount { get; set; }
     public string? Remarks { get; set; }
     public int? UserId { get; set; }
@@ -538,7 +556,14 @@ public class AppConfiguration
     public int CloudAutoUploadIntervalMinutes { get; set; } = 15;
     public string? CloudAutoUploadUserName { get; set; }
     public string? CloudAutoUploadPassword { get; set; }
-    public bool EinvoiceEnabled { get; set; }
+    public bool EInvoiceEnabled { get; set; }
+    public bool SmsEnabled { get; set; }
+    public string? BackupPath { get; set; }
+    public DateTime? LicenseActivatedOn { get; set; }
+    public DateTime? LicenseLastUsageDate { get; set; }
+    public DateTime? LicenseLastOnlineCheck { get; set; }
+    public bool LicenseCloudBlocked { get; set; }
+    public bool LicensePasswordResetPending { get; set; }
 }
 
 public class TailorMeasurementLine

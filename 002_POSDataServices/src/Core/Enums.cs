@@ -48,6 +48,10 @@ public enum CashMovementKind { OpeningBalance, CashIn, CashOut }
 
 public enum InvoiceFormat { Thermal80mm, ThermalHalfA4 }
 
+public enum PaperSizeMm { Mm58 = 58, Mm80 = 80, Mm210 = 210 }
+
+public enum PrinterConnectionType { USB, Network }
+
 public enum TailorOrderStatus { Pending, Cutting, Sewing, Ready, Delivered }
 
 public enum TailorFieldType { Measurement, Option }

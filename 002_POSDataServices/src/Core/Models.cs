@@ -197,3 +197,14 @@ public class ReceiptPrintJob
     public decimal Due { get; set; }
     public decimal Change { get; set; }
 }
+
+/// <summary>One bill, receipt, purchase or payment in a party's due history.</summary>
+public class DueTransactionCard
+{
+    public DateTime Date { get; set; }
+    public string Kind { get; set; } = "";
+    public string RefNo { get; set; } = "";
+    public decimal Amount { get; set; }
+
+    public override string ToString() => $"{Date:dd-MM-yyyy}  {Kind} {RefNo}  ৳ {Amount:N2}";
+}

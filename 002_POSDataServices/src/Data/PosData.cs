@@ -36,6 +36,7 @@ public static class PosDataSetup
         services.AddSingleton<EInvoiceService>();
         services.AddSingleton<StockService>();
         services.AddSingleton<AdminService>();
+        services.AddSingleton<SetupService>();
         return services;
     }
 
@@ -48,6 +49,10 @@ public static class PosDataSetup
         if (!db.Companies.Any()) db.Companies.Add(new Company());
         if (!db.Roles.Any())
             db.Roles.AddRange(new Role { RoleName = "Admin" }, new Role { RoleName = "Manager" }, new Role { RoleName = "Cashier" });
+        db.SaveChanges();
+        // The owner starts without a password and signs in without one until it sets its own.
+        if (!db.Users.Any(x => x.IsOwner))
+            db.Users.Add(new User { UserName = "owner", FullName = "Owner", IsOwner = true, RoleId = db.Roles.First(x => x.RoleName == "Admin").RoleId });
         db.SaveChanges();
     }
 }

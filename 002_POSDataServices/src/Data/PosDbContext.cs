@@ -14,6 +14,7 @@ public class PosDbContext : DbContext
     public DbSet<User> Users => Set<User>();
     public DbSet<UserMenuAccess> UserMenuAccess => Set<UserMenuAccess>();
     public DbSet<Counter> Counters => Set<Counter>();
+    public DbSet<Printer> Printers => Set<Printer>();
     public DbSet<LanCounterDevice> LanCounterDevices => Set<LanCounterDevice>();
     public DbSet<Category> Categories => Set<Category>();
     public DbSet<Brand> Brands => Set<Brand>();
