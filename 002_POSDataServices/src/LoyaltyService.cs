@@ -73,4 +73,44 @@ public sealed class LoyaltyService
         if (points <= 0) return;
         db.LoyaltyLedgers.Add(new LoyaltyLedger { CustomerId = customerId, SaleId = sale.SaleId, Date = DateTime.Now, Points = -points, Remarks = "Return " + ret.ReturnNo });
     }
+
+    public LoyaltyProgram? GetLatestProgram()
+    {
+        using var db = _factory.CreateDbContext();
+        return db.LoyaltyPrograms.AsNoTracking().OrderByDescending(x => x.LoyaltyProgramId).FirstOrDefault();
+    }
+
+    /// <summary>Saves the program; an active one turns every other program off, so sales find one.</summary>
+    public ServiceResult SaveProgram(LoyaltyProgram program)
+    {
+        if (string.IsNullOrWhiteSpace(program.ProgramName)) return ServiceResult.Fail("Enter the program name.");
+        if (program.PointPerAmount <= 0 || program.AmountPerPoint <= 0) return ServiceResult.Fail("Rates must be positive.");
+        using var db = _factory.CreateDbContext();
+        if (program.LoyaltyProgramId > 0 && !db.LoyaltyPrograms.Any(x => x.LoyaltyProgramId == program.LoyaltyProgramId))
+            return ServiceResult.Fail("Program not found.");
+        db.LoyaltyPrograms.Update(program);
+        db.SaveChanges();
+        if (program.IsActive)
+            db.LoyaltyPrograms.Where(x => x.LoyaltyProgramId != program.LoyaltyProgramId).ExecuteUpdate(s => s.SetProperty(x => x.IsActive, false));
+        return ServiceResult.Ok("Loyalty program saved.", program.LoyaltyProgramId);
+    }
+
+    /// <summary>Customers with points, most first; the search matches name or mobile.</summary>
+    public PageResult<LoyaltyBalanceRow> GetCustomerBalancePage(string? search, int page, int pageSize)
+    {
+        if (page < 1) page = 1;
+        if (pageSize < 10) pageSize = 25;
+        using var db = _factory.CreateDbContext();
+        var now = DateTime.Now;
+        var points = db.LoyaltyLedgers.AsNoTracking().Where(x => x.ExpiresAt == null || x.ExpiresAt > now)
+            .Select(x => new { x.CustomerId, x.Points }).ToList()
+            .GroupBy(x => x.CustomerId).ToDictionary(g => g.Key, g => g.Sum(x => x.Points));
+        var customers = db.Customers.AsNoTracking();
+        if (!string.IsNullOrWhiteSpace(search))
+            customers = customers.Where(x => EF.Functions.Like(x.CustomerName, $"%{search.Trim()}%") || (x.Mobile != null && EF.Functions.Like(x.Mobile, $"%{search.Trim()}%")));
+        var rows = customers.ToList().Where(c => points.GetValueOrDefault(c.CustomerId) > 0)
+            .Select(c => new LoyaltyBalanceRow { CustomerId = c.CustomerId, CustomerName = c.CustomerName, Mobile = c.Mobile ?? "", Points = points[c.CustomerId] })
+            .OrderByDescending(x => x.Points).ToList();
+        return new PageResult<LoyaltyBalanceRow> { Total = rows.Count, Page = page, PageSize = pageSize, Rows = rows.Skip((page - 1) * pageSize).Take(pageSize).ToList() };
+    }
 }

@@ -116,16 +116,37 @@ public class Unit
     public bool IsActive { get; set; } = true;
 }
 
+public class Generic
+{
+    public int GenericId { get; set; }
+    public string GenericCode { get; set; } = "";
+    public string GenericName { get; set; } = "";
+    public bool IsActive { get; set; } = true;
+}
+
+public class Manufacturer
+{
+    public int ManufacturerId { get; set; }
+    public string Code { get; set; } = "";
+    public string Name { get; set; } = "";
+    public bool IsActive { get; set; } = true;
+}
+
 public class Rack
 {
     public int RackId { get; set; }
+    public string Code { get; set; } = "";
     public string Name { get; set; } = "";
+    public bool IsActive { get; set; } = true;
 }
 
 public class Bin
 {
     public int BinId { get; set; }
+    public int RackId { get; set; }
+    public string Code { get; set; } = "";
     public string Name { get; set; } = "";
+    public bool IsActive { get; set; } = true;
 }
 
 public class Item
@@ -139,6 +160,9 @@ public class Item
     public int? CategoryId { get; set; }
     public int? BrandId { get; set; }
     public int? UnitId { get; set; }
+    public int? GenericId { get; set; }
+    public int? ManufacturerId { get; set; }
+    public int? DefaultSupplierId { get; set; }
     public int? RackId { get; set; }
     public Rack? Rack { get; set; }
     public int? BinId { get; set; }
@@ -146,6 +170,11 @@ public class Item
     public decimal BuyPrice { get; set; }
     public decimal SalePrice { get; set; }
     public decimal MinStock { get; set; }
+    /// <summary>Sales and service tax percent (e-invoice).</summary>
+    public decimal Sst { get; set; }
+    /// <summary>E-invoice classification code.</summary>
+    public string? Lhdn { get; set; }
+    public byte[]? Image { get; set; }
     public bool IsActive { get; set; } = true;
 }
 
@@ -270,6 +299,7 @@ public class Purchase
     public string InvoiceNo { get; set; } = "";
     public DateTime PurchaseDate { get; set; }
     public int? SupplierId { get; set; }
+    public Supplier? Supplier { get; set; }
     public int? UserId { get; set; }
     public decimal TotalAmount { get; set; }
     public string? Remarks { get; set; }
@@ -281,6 +311,7 @@ public class PurchaseDetail
     public int PurchaseDetailId { get; set; }
     public int PurchaseId { get; set; }
     public int ItemId { get; set; }
+    public Item? Item { get; set; }
     public int? ItemBatchId { get; set; }
     public string? BatchNo { get; set; }
     public DateTime? ExpiryDate { get; set; }
@@ -294,7 +325,11 @@ public class PurchaseReturn
     public int PurchaseReturnId { get; set; }
     public string ReturnNo { get; set; } = "";
     public DateTime ReturnDate { get; set; }
+    public int? PurchaseId { get; set; }
+    public Purchase? Purchase { get; set; }
     public int? SupplierId { get; set; }
+    public Supplier? Supplier { get; set; }
+    public int? UserId { get; set; }
     public decimal TotalAmount { get; set; }
     public List<PurchaseReturnDetail> Details { get; set; } = new();
 }
@@ -304,6 +339,7 @@ public class PurchaseReturnDetail
     public int PurchaseReturnDetailId { get; set; }
     public int PurchaseReturnId { get; set; }
     public int ItemId { get; set; }
+    public Item? Item { get; set; }
     public int? ItemBatchId { get; set; }
     public decimal Qty { get; set; }
     public decimal Rate { get; set; }
@@ -411,6 +447,8 @@ public class Promotion
     public int Priority { get; set; }
     public string? Remarks { get; set; }
     public bool IsActive { get; set; }
+    public List<PromotionSlab> Slabs { get; set; } = new();
+    public List<PromotionProduct> Products { get; set; } = new();
 }
 
 public class PromotionSlab
@@ -432,6 +470,7 @@ public class PromotionProduct
     public int PromotionProductId { get; set; }
     public int PromotionId { get; set; }
     public int ItemId { get; set; }
+    public Item? Item { get; set; }
     public string RuleType { get; set; } = "DISCOUNT_PCT";
     public decimal BuyQty { get; set; }
     public decimal GetQty { get; set; }

@@ -8,6 +8,8 @@ public class ServiceResult
     public string Message { get; init; } = "";
     public int Id { get; init; }
     public string? No { get; init; }
+    /// <summary>The saved document's number, as the purchase pages call it.</summary>
+    public string? Reference => No;
 
     public static ServiceResult Ok(string message = "Saved.", int id = 0, string? no = null)
         => new() { Success = true, Message = message, Id = id, No = no };
@@ -207,4 +209,87 @@ public class DueTransactionCard
     public decimal Amount { get; set; }
 
     public override string ToString() => $"{Date:dd-MM-yyyy}  {Kind} {RefNo}  ৳ {Amount:N2}";
+}
+
+public class PageResult<T>
+{
+    public int Total { get; set; }
+    public int Page { get; set; }
+    public int PageSize { get; set; }
+    public List<T> Rows { get; set; } = new();
+}
+
+public class StockRow
+{
+    public int ItemId { get; set; }
+    public string ItemCode { get; set; } = "";
+    public string ItemName { get; set; } = "";
+    public decimal Opening { get; set; }
+    public decimal QtyIn { get; set; }
+    public decimal QtyOut { get; set; }
+    public decimal Balance { get; set; }
+    public decimal MinStock { get; set; }
+}
+
+public class StockLedgerRow
+{
+    public DateTime Date { get; set; }
+    public string ItemCode { get; set; } = "";
+    public string ItemName { get; set; } = "";
+    public string TransactionType { get; set; } = "";
+    public decimal QtyIn { get; set; }
+    public decimal QtyOut { get; set; }
+    public string Remarks { get; set; } = "";
+    public string DateText => Date.ToString("dd-MM-yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+    public string QtyInText => QtyIn == 0 ? "" : QtyIn.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+    public string QtyOutText => QtyOut == 0 ? "" : QtyOut.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+}
+
+public class LoyaltyBalanceRow
+{
+    public int CustomerId { get; set; }
+    public string CustomerName { get; set; } = "";
+    public string Mobile { get; set; } = "";
+    public decimal Points { get; set; }
+}
+
+/// <summary>What a CSV upload did: rows added or updated, and each rejected row with its reason.</summary>
+public class CsvImportResult
+{
+    public int Added { get; set; }
+    public int Updated { get; set; }
+    public List<string> Errors { get; set; } = new();
+
+    public string Summary() => $"Added {Added}, updated {Updated}, rejected {Errors.Count}."
+                               + (Errors.Count == 0 ? "" : Environment.NewLine + string.Join(Environment.NewLine, Errors));
+}
+
+public class PurchaseLine
+{
+    public int ItemId { get; set; }
+    public string? ItemName { get; set; }
+    public string? BatchNo { get; set; }
+    public DateTime? ExpiryDate { get; set; }
+    public decimal Qty { get; set; }
+    public decimal BuyPrice { get; set; }
+}
+
+public class PurchaseRequest
+{
+    public int? SupplierId { get; set; }
+    public int? UserId { get; set; }
+    public string? InvoiceNo { get; set; }
+    public DateTime PurchaseDate { get; set; } = DateTime.Today;
+    public string? Remarks { get; set; }
+    public List<PurchaseLine> Lines { get; set; } = new();
+}
+
+public class GrnCsvImportResult
+{
+    public List<PurchaseLine> Lines { get; set; } = new();
+    public List<string> Errors { get; set; } = new();
+    public int LinesAdded => Lines.Count;
+
+    public string Summary() => $"{LinesAdded} line(s) added, {Errors.Count} rejected."
+                               + (Errors.Count == 0 ? "" : Environment.NewLine + string.Join(Environment.NewLine, Errors));
 }

@@ -37,6 +37,9 @@ public static class PosDataSetup
         services.AddSingleton<StockService>();
         services.AddSingleton<AdminService>();
         services.AddSingleton<SetupService>();
+        services.AddSingleton<CatalogService>();
+        services.AddSingleton<PurchaseService>();
+        services.AddSingleton<PromotionService>();
         return services;
     }
 

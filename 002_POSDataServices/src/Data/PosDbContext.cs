@@ -19,6 +19,8 @@ public class PosDbContext : DbContext
     public DbSet<Category> Categories => Set<Category>();
     public DbSet<Brand> Brands => Set<Brand>();
     public DbSet<Unit> Units => Set<Unit>();
+    public DbSet<Generic> Generics => Set<Generic>();
+    public DbSet<Manufacturer> Manufacturers => Set<Manufacturer>();
     public DbSet<Rack> Racks => Set<Rack>();
     public DbSet<Bin> Bins => Set<Bin>();
     public DbSet<Item> Items => Set<Item>();
