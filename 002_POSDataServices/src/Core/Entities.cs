@@ -488,6 +488,7 @@ public class EInvoiceQueue
     public EInvoiceStatus Status { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime? UploadedAt { get; set; }
+    public string? Uuid { get; set; }
     public string? Message { get; set; }
 }
 
@@ -596,6 +597,23 @@ public class AppConfiguration
     public string? CloudAutoUploadUserName { get; set; }
     public string? CloudAutoUploadPassword { get; set; }
     public bool EInvoiceEnabled { get; set; }
+    public string? EinvoiceCompanyName { get; set; }
+    public string? EinvoiceTin { get; set; }
+    public string? EinvoiceBrn { get; set; }
+    public string? EinvoiceMsic { get; set; }
+    public string? EinvoiceAddress { get; set; }
+    public string? EinvoiceCity { get; set; }
+    public string? EinvoiceState { get; set; }
+    public string? EinvoicePostcode { get; set; }
+    public string? EinvoicePhone { get; set; }
+    public string? EinvoiceSstNo { get; set; }
+    public bool EinvoiceSstRegistered { get; set; }
+    public decimal EinvoiceSstPercent { get; set; }
+    public string? EinvoiceClientId { get; set; }
+    public string? EinvoiceClientSecret { get; set; }
+    public bool EinvoiceSandbox { get; set; } = true;
+    public EInvoiceUploadFrequency EinvoiceUploadFrequency { get; set; } = EInvoiceUploadFrequency.EveryFourHours;
+    public DateTime? EinvoiceLastRunAt { get; set; }
     public bool SmsEnabled { get; set; }
     public string? BackupPath { get; set; }
     public DateTime? LicenseActivatedOn { get; set; }
@@ -605,36 +623,66 @@ public class AppConfiguration
     public bool LicensePasswordResetPending { get; set; }
 }
 
-public class TailorMeasurementLine
+public class TailorFieldRow
 {
+    public int TailorFieldId { get; set; }
     public string Name { get; set; } = "";
+    public TailorFieldType FieldType { get; set; }
+    public bool IsRequired { get; set; }
     public string? Value { get; set; }
 }
 
-public class TailorOptionLine
+public class TailorOptionRow
 {
+    public int TailorOptionId { get; set; }
     public string Name { get; set; } = "";
     public string? Note { get; set; }
     public bool Selected { get; set; }
 }
 
-/// <summary>A tailor order with its customer, category, measurements and options, for slips.</summary>
-public class TailorOrderDetail
+/// <summary>A tailor category with its measurement fields and extra options, for setup and order entry.</summary>
+public class TailorCategoryDto
+{
+    public int TailorCategoryId { get; set; }
+    public string Name { get; set; } = "";
+    public decimal Price { get; set; }
+    public List<TailorFieldRow> Fields { get; set; } = new();
+    public List<TailorOptionRow> Options { get; set; } = new();
+}
+
+/// <summary>One order in the tailor lists.</summary>
+public class TailorOrderLine
 {
     public int TailorOrderId { get; set; }
+    public int CustomerId { get; set; }
     public string OrderNo { get; set; } = "";
     public DateTime CreatedAt { get; set; }
     public string CategoryName { get; set; } = "";
     public decimal Qty { get; set; }
+    public decimal UnitPrice { get; set; }
     public TailorOrderStatus Status { get; set; }
     public DateTime? DeliveryDate { get; set; }
     public string CustomerName { get; set; } = "";
     public string? Mobile { get; set; }
+    public decimal Total { get; set; }
+    public decimal Advance { get; set; }
+    public decimal Due => Total - Advance;
+}
+
+/// <summary>A tailor order with its customer, category, measurements and options, for slips.</summary>
+public class TailorOrderDetail : TailorOrderLine
+{
     public string? Address { get; set; }
+    public string? Notes { get; set; }
+    public List<TailorFieldRow> Measurements { get; set; } = new();
+    public List<TailorOptionRow> Options { get; set; } = new();
+}
+
+public class TailorPaymentSummary
+{
+    public int OrderCount { get; set; }
     public decimal Total { get; set; }
     public decimal Advance { get; set; }
     public decimal Due { get; set; }
-    public string? Notes { get; set; }
-    public List<TailorMeasurementLine> Measurements { get; set; } = new();
-    public List<TailorOptionLine> Options { get; set; } = new();
+    public List<TailorOrderLine> Rows { get; set; } = new();
 }

@@ -66,4 +66,16 @@ public static class EnumText
     public static bool TracksStock(this StockMode mode) => Enum.IsDefined(mode);
 
     public static string TailorStatus(TailorOrderStatus status) => status.ToString();
+
+    /// <summary>The stage after this one; null once delivered.</summary>
+    public static TailorOrderStatus? NextTailorStatus(TailorOrderStatus status)
+        => status == TailorOrderStatus.Delivered ? null : status + 1;
+
+    public static string EInvoiceFrequency(EInvoiceUploadFrequency frequency) => frequency switch
+    {
+        EInvoiceUploadFrequency.RealTime => "Real time",
+        EInvoiceUploadFrequency.EveryFourHours => "Every 4 hours",
+        EInvoiceUploadFrequency.EndOfDay => "End of day",
+        _ => "Weekly"
+    };
 }

@@ -293,3 +293,75 @@ public class GrnCsvImportResult
     public string Summary() => $"{LinesAdded} line(s) added, {Errors.Count} rejected."
                                + (Errors.Count == 0 ? "" : Environment.NewLine + string.Join(Environment.NewLine, Errors));
 }
+
+public class EInvoiceSettings
+{
+    public string Country { get; set; } = "Bangladesh";
+    public bool Enabled { get; set; }
+    public string? CompanyName { get; set; }
+    public string? Tin { get; set; }
+    public string? Brn { get; set; }
+    public string? Msic { get; set; }
+    public string? Address { get; set; }
+    public string? City { get; set; }
+    public string? State { get; set; }
+    public string? Postcode { get; set; }
+    public string? Phone { get; set; }
+    public string? SstNo { get; set; }
+    public bool SstRegistered { get; set; }
+    public decimal SstPercent { get; set; }
+    public string? ClientId { get; set; }
+    /// <summary>Blank keeps the saved secret.</summary>
+    public string? ClientSecret { get; set; }
+    public bool Sandbox { get; set; }
+    public EInvoiceUploadFrequency Frequency { get; set; }
+}
+
+public class EInvoiceRow
+{
+    public int SaleId { get; set; }
+    public string InvoiceNo { get; set; } = "";
+    public DateTime SaleDate { get; set; }
+    public string Buyer { get; set; } = "";
+    public decimal GrandTotal { get; set; }
+    public EInvoiceStatus Status { get; set; }
+    public string? Uuid { get; set; }
+    public DateTime? UploadedAt { get; set; }
+    public string? Message { get; set; }
+}
+
+public class EInvoicePrintLine
+{
+    public int No { get; set; }
+    public string Description { get; set; } = "";
+    public decimal Qty { get; set; }
+    public decimal UnitPrice { get; set; }
+    public decimal TaxPercent { get; set; }
+    public decimal TaxAmt { get; set; }
+    public decimal Total { get; set; }
+}
+
+public class EInvoicePrintModel
+{
+    public string SellerName { get; set; } = "";
+    public string? SellerTin { get; set; }
+    public string? SellerBrn { get; set; }
+    public string? SellerMsic { get; set; }
+    public string? SellerAddress { get; set; }
+    public string? SellerPhone { get; set; }
+    public string? SellerEmail { get; set; }
+    public string BuyerName { get; set; } = "";
+    public string BuyerTin { get; set; } = "";
+    public string InvoiceNo { get; set; } = "";
+    public DateTime InvoiceDate { get; set; }
+    public List<EInvoicePrintLine> Lines { get; set; } = new();
+    public decimal SubTotal { get; set; }
+    public decimal Tax { get; set; }
+    public decimal GrandTotal { get; set; }
+    public string? Uuid { get; set; }
+    public string? QrText { get; set; }
+    public bool ShowQr => !string.IsNullOrWhiteSpace(QrText);
+    public string StatusLabel { get; set; } = "";
+    public string? ErrorMessage { get; set; }
+    public bool Sandbox { get; set; }
+}

@@ -40,6 +40,7 @@ public static class PosDataSetup
         services.AddSingleton<CatalogService>();
         services.AddSingleton<PurchaseService>();
         services.AddSingleton<PromotionService>();
+        services.AddSingleton<TailorService>();
         return services;
     }
 
