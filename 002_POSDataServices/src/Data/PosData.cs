@@ -41,6 +41,7 @@ public static class PosDataSetup
         services.AddSingleton<PurchaseService>();
         services.AddSingleton<PromotionService>();
         services.AddSingleton<TailorService>();
+        services.AddSingleton<PosLanServerHost>();
         return services;
     }
 
