@@ -73,7 +73,7 @@ public sealed class StockService
     }
 
     /// <summary>Newest movements first, filtered by remarks text and item.</summary>
-    public PageResult<StockLedgerRow> GetLedgerPage(string? remarks, int page, int pageSize, int? itemId = null)
+    public PageResult<LedgerRow> GetLedgerPage(string? remarks, int page, int pageSize, int? itemId = null)
     {
         if (page < 1) page = 1;
         if (pageSize < 10) pageSize = 25;
@@ -84,12 +84,12 @@ public sealed class StockService
         var total = q.Count();
         var rows = q.OrderByDescending(x => x.Date).ThenByDescending(x => x.TransactionId).Skip((page - 1) * pageSize).Take(pageSize)
             .Join(db.Items, t => t.ItemId, i => i.ItemId, (t, i) => new { t, i.ItemCode, i.ItemName }).ToList()
-            .Select(x => new StockLedgerRow
+            .Select(x => new LedgerRow
             {
                 Date = x.t.Date, ItemCode = x.ItemCode, ItemName = x.ItemName, TransactionType = x.t.TransactionType.ToString(),
                 QtyIn = x.t.QtyIn, QtyOut = x.t.QtyOut, Remarks = x.t.Remarks ?? ""
             }).ToList();
-        return new PageResult<StockLedgerRow> { Total = total, Page = page, PageSize = pageSize, Rows = rows };
+        return new PageResult<LedgerRow> { Total = total, Page = page, PageSize = pageSize, Rows = rows };
     }
 
     /// <summary>A manual stock correction, in or out, on the ledger.</summary>

@@ -231,7 +231,7 @@ public class StockRow
     public decimal MinStock { get; set; }
 }
 
-public class StockLedgerRow
+public class LedgerRow
 {
     public DateTime Date { get; set; }
     public string ItemCode { get; set; } = "";
