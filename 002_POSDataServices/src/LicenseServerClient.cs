@@ -30,8 +30,8 @@ public static class LicenseServerClient
     {
         public string? BkashNumber { get; set; }
         public string? Note { get; set; }
-        public decimal MonthFee { get; set; }
-        public decimal YearFee { get; set; }
+        public int MonthFee { get; set; }
+        public int YearFee { get; set; }
         public string? QrPngBase64 { get; set; }
     }
 

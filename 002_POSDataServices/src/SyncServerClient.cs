@@ -350,7 +350,7 @@ public static class SyncServerClient
         public int? LocalCustomerId { get; set; }
         public int LocalTailorCategoryId { get; set; }
         public DateTime? DeliveryDate { get; set; }
-        public decimal Qty { get; set; }
+        public int Qty { get; set; }
         public decimal UnitPrice { get; set; }
         public decimal Total { get; set; }
         public decimal Advance { get; set; }

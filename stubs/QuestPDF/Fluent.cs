@@ -69,6 +69,21 @@ internal sealed class SizeBox(float? width, float? height, float minHeight) : Sl
     internal override void Draw(Canvas c, float x, float y, float w, float h) => base.Draw(c, x, y, Math.Min(w, width ?? w), h);
 }
 
+/// <summary>Gives its content a text style to fall back to.</summary>
+internal sealed class StyleBox(TextStyle style) : Slot
+{
+    private T With<T>(Canvas c, Func<T> inner)
+    {
+        var saved = c.PageStyle;
+        c.PageStyle = style.Over(saved);
+        try { return inner(); }
+        finally { c.PageStyle = saved; }
+    }
+    internal override float Height(Canvas c, float w) => With(c, () => base.Height(c, w));
+    internal override float NaturalWidth(Canvas c, float max) => With(c, () => base.NaturalWidth(c, max));
+    internal override void Draw(Canvas c, float x, float y, float w, float h) => With(c, () => { base.Draw(c, x, y, w, h); return 0; });
+}
+
 internal sealed class LineBox(float thickness) : Element
 {
     public string Color = "#000000";
@@ -360,6 +375,7 @@ public static class ContainerExtensions
     public static IContainer Width(this IContainer c, float v) => Put(c, new SizeBox(v, null, 0));
     public static IContainer Height(this IContainer c, float v) => Put(c, new SizeBox(null, v, 0));
     public static IContainer MinHeight(this IContainer c, float v) => Put(c, new SizeBox(null, null, v));
+    public static IContainer DefaultTextStyle(this IContainer c, Func<TextStyle, TextStyle> style) => Put(c, new StyleBox(style(new TextStyle())));
     public static IContainer Element(this IContainer c, Func<IContainer, IContainer> handler) => handler(c);
 
     public static void Column(this IContainer c, Action<ColumnDescriptor> handler) => handler(Put(c, new ColumnDescriptor()));

@@ -1,5 +1,5 @@
 // Stand-in for the QuestPDF library, which no registry here serves. Only the fluent members that
-// DorneLor's Printing classes call exist. Documents are laid out by a small engine (Layout.cs) and
+// DorneLor's Printing classes call exist. Documents are laid out by a small engine (Fluent.cs) and
 // written as real PDF files through PDFsharp; page images are drawn through WPF on Windows.
 namespace QuestPDF
 {

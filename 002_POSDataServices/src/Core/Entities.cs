@@ -54,9 +54,13 @@ public class User
     public byte[]? Photo { get; set; }
     public string? Theme { get; set; }
     public List<UserMenuAccess> MenuAccess { get; set; } = new();
-    /// <summary>The login window's name for the stored password hash.</summary>
+    /// <summary>The login window's name for the stored password hash; a password set here is stored hashed.</summary>
     [NotMapped]
-    public string? LoginPassword => PasswordHash;
+    public string? LoginPassword
+    {
+        get => PasswordHash;
+        set => PasswordHash = string.IsNullOrEmpty(value) ? "" : POS.Core.Security.PasswordHasher.Hash(value);
+    }
 }
 
 public class UserMenuAccess
@@ -536,7 +540,7 @@ public class TailorOrder
     public int? CustomerId { get; set; }
     public int TailorCategoryId { get; set; }
     public DateTime? DeliveryDate { get; set; }
-    public decimal Qty { get; set; }
+    public int Qty { get; set; }
     public decimal UnitPrice { get; set; }
     public decimal Total { get; set; }
     public decimal Advance { get; set; }
@@ -658,7 +662,7 @@ public class TailorOrderLine
     public string OrderNo { get; set; } = "";
     public DateTime CreatedAt { get; set; }
     public string CategoryName { get; set; } = "";
-    public decimal Qty { get; set; }
+    public int Qty { get; set; }
     public decimal UnitPrice { get; set; }
     public TailorOrderStatus Status { get; set; }
     public DateTime? DeliveryDate { get; set; }

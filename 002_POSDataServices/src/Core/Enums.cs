@@ -48,7 +48,7 @@ public enum CashMovementKind { OpeningBalance, CashIn, CashOut }
 
 public enum InvoiceFormat { Thermal80mm, ThermalHalfA4 }
 
-public enum PaperSizeMm { Mm58 = 58, Mm80 = 80, Mm210 = 210 }
+public enum PaperSizeMm { Mm58 = 58, Mm80 = 80, Mm210 = 210, mm58 = Mm58 }
 
 public enum PrinterConnectionType { USB, Network }
 
@@ -64,6 +64,18 @@ public static class EnumText
 {
     /// <summary>Both stock modes keep the stock ledger; they differ only in selling below stock.</summary>
     public static bool TracksStock(this StockMode mode) => Enum.IsDefined(mode);
+
+    public static string Business(this BusinessType type) => type switch
+    {
+        BusinessType.General => "General", BusinessType.Restaurant => "Restaurant", BusinessType.Medicine => "Medicine",
+        BusinessType.Both => "Both", BusinessType.Tailor => "Tailor", _ => "Accessories"
+    };
+
+    public static string Stock(this StockMode mode) =>
+        mode == StockMode.Allowed ? "Allow sale without stock" : "Do not allow sale without stock";
+
+    public static string System(this SystemMode mode) =>
+        mode switch { SystemMode.Single => "Single PC", SystemMode.Server => "Server", _ => "Counter" };
 
     public static string TailorStatus(TailorOrderStatus status) => status.ToString();
 

@@ -167,16 +167,17 @@ public class DueParty
 public class ReceiptPrintLine
 {
     public string ItemName { get; set; } = "";
-    public string? Description { get; set; }
+    public string? LineDescription { get; set; }
     public decimal Qty { get; set; }
     public decimal Rate { get; set; }
     public decimal Amount { get; set; }
 
-    public string DisplayItemName() => string.IsNullOrWhiteSpace(Description) ? ItemName : $"{ItemName} ({Description})";
+    public string DisplayItemName() => string.IsNullOrWhiteSpace(LineDescription) ? ItemName : $"{ItemName} ({LineDescription})";
 }
 
 public class ReceiptPrintJob
 {
+    public string? PrinterName { get; set; }
     public int PaperMm { get; set; } = 80;
     public string ShopName { get; set; } = "";
     public string? Address { get; set; }
@@ -187,6 +188,7 @@ public class ReceiptPrintJob
     public string InvoiceNo { get; set; } = "";
     public DateTime SaleDate { get; set; }
     public string? CustomerName { get; set; }
+    public string? PaymentMethod { get; set; }
     public string PartyLabel { get; set; } = "Customer";
     public DateTime? DeliveryDate { get; set; }
     public List<ReceiptPrintLine> Lines { get; set; } = new();

@@ -1,3 +1,3 @@
-// SyncService and LanSyncService import these namespaces; the types they hold live with 003's printing and services.
+// SyncService and LanSyncService import these namespaces but use nothing from them; they are declared so the imports resolve.
 namespace POS.Core.Printing { }
 namespace POS.Core.Interfaces { }

@@ -7,6 +7,7 @@ using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using Container = QuestPDF.Infrastructure.IContainer;
+using Unit = QuestPDF.Infrastructure.Unit;
 
 namespace DorneLor.Printing
 {

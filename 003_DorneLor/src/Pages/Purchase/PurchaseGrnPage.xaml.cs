@@ -630,7 +630,7 @@ public partial class PurchaseGrnPage : System.Windows.Controls.UserControl
             "Supplier",
             supplierId > 0 ? _suppliers.FirstOrDefault(x => x.SupplierId == supplierId)?.SupplierName : null,
             _lines.Select(x => new ReceiptPrintLine { ItemName = x.ItemName, Qty = x.Qty, Rate = x.BuyPrice, Amount = x.Amount }),
-            duplicate: false);
+            saleTotals: false);
         // Lines and the invoice number are cleared only after a successful save. A failed save
         // returns early and keeps them for another try.
         _lines.Clear();

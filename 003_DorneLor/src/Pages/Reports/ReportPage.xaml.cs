@@ -80,8 +80,8 @@ public partial class ReportPage : UserControl
                 var rows = Session.Reports.ItemWiseProfit(from, from.AddMonths(1).AddDays(-1));
                 _rows = rows.Select(x => new[]
                 {
-                    x.item, x.qty.ToString("0.##"), x.amount.ToString("N2"),
-                    Session.HideCost ? "—" : x.profit.ToString("N2")
+                    x.Item, x.Qty.ToString("0.##"), x.Amount.ToString("N2"),
+                    Session.HideCost ? "—" : x.Profit.ToString("N2")
                 }).ToList();
                 break;
             }

@@ -206,7 +206,7 @@ public partial class SalesListPage : UserControl
         return Session.Sales.ReturnSale(saleId, Session.CurrentUser?.UserId, lines);
     }
 
-    private static ReceiptPrintJob ToSaleJob(POS.Core.Entities.Sale sale)
+    internal static ReceiptPrintJob ToSaleJob(POS.Core.Entities.Sale sale)
     {
         var company = Session.Company;
         // The first active printer is used. With none, the printer name is null and the paper is
