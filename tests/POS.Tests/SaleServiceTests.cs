@@ -96,6 +96,27 @@ public class SaleServiceTests
     }
 
     [Fact]
+    public void A_recalled_held_sale_saved_with_new_lines_keeps_its_invoice_number()
+    {
+        using var t = new TestDb();
+        var a = t.AddItem("Soap", 30, 50, 10);
+        var b = t.AddItem("Rice", 20, 30, 5);
+        var sales = t.Get<SaleService>();
+        var held = sales.Checkout(TwoLines(a, b, SaleStatus.Hold));
+
+        var request = TwoLines(a, b);
+        request.HeldSaleId = held.Id;
+        request.Lines.RemoveAt(1);
+        var done = sales.Checkout(request);
+
+        Assert.Equal((held.Id, held.No), (done.Id, done.No));
+        Assert.Empty(sales.GetSales(status: SaleStatus.Hold));
+        var sale = Assert.Single(sales.GetSales(status: SaleStatus.Complete));
+        Assert.Equal((1, 100m), (sale.Details.Count, sale.GrandTotal));
+        Assert.Equal("This sale is not on hold.", sales.Checkout(request).Message);
+    }
+
+    [Fact]
     public void Return_puts_stock_back_and_marks_a_full_return()
     {
         using var t = new TestDb();

@@ -10,7 +10,7 @@ namespace POS.Tests;
 
 public class TailorEInvoiceSyncTests
 {
-    private static int AddCustomer(TestDb t, string name)
+    internal static int AddCustomer(TestDb t, string name)
     {
         using var db = t.Db();
         var c = new Customer { CustomerName = name, Mobile = "018" };
