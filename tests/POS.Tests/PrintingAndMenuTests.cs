@@ -57,11 +57,7 @@ public class PrintingAndMenuTests
         var a = t.AddItem("Paracetamol 500mg tablet strip", 30, 50, 10);
         var b = t.AddItem("Saline", 20, 30, 10);
         var sales = t.Get<SaleService>();
-        var r = sales.Checkout(new SaleRequest
-        {
-            PaymentMethod = PaymentMethod.Cash, Paid = 200,
-            Lines = { new SaleLineRequest { ItemId = a, Qty = 2, SaleRate = 50, Amount = 100 }, new SaleLineRequest { ItemId = b, Qty = 1, SaleRate = 30, Amount = 30 } }
-        });
+        var r = sales.Checkout(SaleServiceTests.TwoLines(a, b));
         var sale = sales.GetSale(r.Id)!;
         var job = new ReceiptPrintJob
         {

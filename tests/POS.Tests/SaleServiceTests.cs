@@ -8,7 +8,7 @@ namespace POS.Tests;
 
 public class SaleServiceTests
 {
-    private static SaleRequest TwoLines(int a, int b, SaleStatus status = SaleStatus.Complete, decimal paid = 200) => new()
+    internal static SaleRequest TwoLines(int a, int b, SaleStatus status = SaleStatus.Complete, decimal paid = 200) => new()
     {
         Status = status,
         PaymentMethod = PaymentMethod.Cash,

@@ -31,7 +31,7 @@ public static class A4Print
         var name = ReceiptPrint.ResolvePrinterName(printerName);
         if (string.IsNullOrWhiteSpace(name))
             throw new InvalidOperationException("No Windows printer found. Set a printer in Printer Setup.");
-        if (!string.IsNullOrWhiteSpace(RawPrinter.OutputFolder))
+        if (RawPrinter.UsesFolder)
         {
             foreach (var page in pages) RawPrinter.ToFolder(name, page, ".png");
             return;

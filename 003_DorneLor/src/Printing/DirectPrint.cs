@@ -7,7 +7,7 @@ public static class DirectPrint
     /// <summary>Printers installed in Windows; the folder stand-in (see RawPrinter) shows as one printer.</summary>
     public static List<string> InstalledPrinters()
     {
-        if (!string.IsNullOrWhiteSpace(RawPrinter.OutputFolder) || !OperatingSystem.IsWindows())
+        if (RawPrinter.UsesFolder)
             return new List<string> { "Folder printer" };
         return PrinterSettings.InstalledPrinters.Cast<string>().ToList();
     }

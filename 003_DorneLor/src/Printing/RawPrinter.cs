@@ -12,9 +12,12 @@ public static class RawPrinter
 {
     public static string? OutputFolder => Environment.GetEnvironmentVariable("POS_PRINTER_DIR");
 
+    /// <summary>True when jobs go to the folder stand-in instead of the spooler.</summary>
+    internal static bool UsesFolder => !string.IsNullOrWhiteSpace(OutputFolder) || !OperatingSystem.IsWindows();
+
     public static bool Send(string printerName, byte[] data)
     {
-        if (!string.IsNullOrWhiteSpace(OutputFolder) || !OperatingSystem.IsWindows())
+        if (UsesFolder)
             return ToFolder(printerName, data, ".bin");
         if (!OpenPrinter(printerName, out var handle, IntPtr.Zero)) return false;
         try
