@@ -64,6 +64,7 @@ public sealed class SetupService
         c.Currency = string.IsNullOrWhiteSpace(model.Currency) ? c.Currency : model.Currency;
         c.DecimalPlaces = model.DecimalPlaces;
         c.InvoicePrefix = string.IsNullOrWhiteSpace(model.InvoicePrefix) ? c.InvoicePrefix : model.InvoicePrefix.Trim();
+        c.NextInvoiceNo = model.NextInvoiceNo;
         c.VatEnabled = model.VatEnabled;
         c.VatPercent = model.VatPercent;
         c.DiscountEnabled = model.DiscountEnabled;
