@@ -94,7 +94,7 @@ public class SetupAndAdminTests
         int customerId, supplierId;
         using (var db = t.Db())
         {
-            var c = new Customer { CustomerName = "Rahim" };
+            var c = new Customer { CustomerName = "Rahim", Mobile = "01700000000" };
             var s = new Supplier { SupplierName = "Depot", OpeningBalance = 300 };
             db.AddRange(c, s);
             db.SaveChanges();
@@ -114,7 +114,7 @@ public class SetupAndAdminTests
         Assert.True(admin.SavePayment(new Payment { SupplierId = supplierId, Amount = 100, Date = DateTime.Now }).Success);
         Assert.True(admin.SaveExpense(new Expense { Title = "Tea", Amount = 10, Date = DateTime.Now }).Success);
 
-        Assert.Equal(50m, Assert.Single(admin.CustomersWithDue()).Due);
+        Assert.Equal("Rahim  01700000000  ৳ 50.00", Assert.Single(admin.CustomersWithDue()).ToString());
         Assert.Equal(200m, admin.SupplierDue(supplierId));
         Assert.Equal(2, admin.RecentCustomerTransactions(customerId, 3).Count);
         // Cash drawer: credit sales do not count; 30 collected − 100 paid out − 10 expense.

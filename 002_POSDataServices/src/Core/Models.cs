@@ -162,6 +162,8 @@ public class DueParty
     public string Name { get; set; } = "";
     public string? Mobile { get; set; }
     public decimal Due { get; set; }
+
+    public override string ToString() => $"{Name}  {Mobile}  ৳ {Due:N2}";
 }
 
 public class ReceiptPrintLine
