@@ -1,5 +1,7 @@
 // Stand-in for QuestPDF's Document (see Infrastructure.cs): pages, paging and the PDF / image output.
+using System.Buffers.Binary;
 using System.IO;
+using System.IO.Hashing;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
@@ -203,8 +205,29 @@ internal sealed class PdfCanvas(XGraphics? gfx) : Canvas
     internal override void Image(byte[] png, float x, float y, float w, float h)
     {
         if (gfx is null) return;
-        using var image = XImage.FromStream(new MemoryStream(png));
+        using var image = XImage.FromStream(new MemoryStream(Paletted(png)));
         gfx.DrawImage(image, x, y, w, h);
+    }
+
+    /// <summary>
+    /// PDFsharp takes no greyscale PNG, so one of up to 8 bits (QRCoder's QR codes are 1-bit) gets
+    /// the same pixels with a palette of as many grey levels.
+    /// </summary>
+    private static byte[] Paletted(byte[] png)
+    {
+        if (png.Length < 33 || png[25] != 0 || png[24] > 8) return png;
+        var levels = 1 << png[24];
+        var plte = new byte[8 + 3 * levels + 4];
+        BinaryPrimitives.WriteInt32BigEndian(plte, 3 * levels);
+        "PLTE"u8.CopyTo(plte.AsSpan(4));
+        for (var i = 0; i < levels; i++)
+            plte[8 + 3 * i] = plte[9 + 3 * i] = plte[10 + 3 * i] = (byte)(i * 255 / (levels - 1));
+        BinaryPrimitives.WriteUInt32BigEndian(plte.AsSpan(plte.Length - 4), Crc32.HashToUInt32(plte.AsSpan(4, plte.Length - 8)));
+        // Signature and IHDR (8 + 25 bytes), with colour type 3 and its checksum anew.
+        var head = png[..33];
+        head[25] = 3;
+        BinaryPrimitives.WriteUInt32BigEndian(head.AsSpan(29), Crc32.HashToUInt32(head.AsSpan(12, 17)));
+        return [.. head, .. plte, .. png[33..]];
     }
 }
 

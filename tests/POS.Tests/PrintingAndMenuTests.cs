@@ -1,6 +1,9 @@
 using System.Text;
 using DorneLor;
 using DorneLor.Printing;
+using EInvoiceApi;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
 using POS.Core.Entities;
 using POS.Core.Enums;
@@ -12,6 +15,7 @@ using Xunit;
 
 namespace POS.Tests;
 
+[Collection("POS_EINVOICE_URL")]
 public class PrintingAndMenuTests
 {
     [Fact]
@@ -114,12 +118,19 @@ public class PrintingAndMenuTests
     }
 
     [Fact]
-    public void The_tax_invoice_pdf_of_a_sale_has_its_page_and_text()
+    public void The_tax_invoice_pdf_of_an_uploaded_sale_has_its_page_text_and_qr_image()
     {
         using var t = new TestDb();
+        var port = TestDb.FreePort();
+        Environment.SetEnvironmentVariable("POS_EINVOICE_URL", $"http://127.0.0.1:{port}");
+        var einvoice = t.Get<EInvoiceService>();
+        einvoice.SaveSettings(new EInvoiceSettings { Country = "Malaysia", Enabled = true, Tin = "C123", ClientId = "id", ClientSecret = "secret", Sandbox = true });
         var item = t.AddItem("Kopi", 2, 5, 100);
         var sale = t.Get<SaleService>().Checkout(new SaleRequest { PaymentMethod = PaymentMethod.Cash, Paid = 10, Lines = { new SaleLineRequest { ItemId = item, Qty = 2, SaleRate = 5, Amount = 10 } } });
-        var model = t.Get<EInvoiceService>().GetPrintModel(sale.Id)!;
+        using (EInvoiceApiStub.Start($"http://127.0.0.1:{port}/"))
+            Assert.Equal("Uploaded 1, rejected 0.", einvoice.UploadNow().Message);
+        var model = einvoice.GetPrintModel(sale.Id)!;
+        Assert.True(model.ShowQr);
         model.InvoiceNo += "-" + Guid.NewGuid().ToString("N")[..6];
 
         // Open writes the file and then hands it to the desktop's PDF viewer, which a build
@@ -133,6 +144,9 @@ public class PrintingAndMenuTests
         var content = Encoding.Latin1.GetString(pdf.Pages[0].Contents.CreateSingleContent().Stream.UnfilteredValue);
         Assert.Contains(model.InvoiceNo, content);
         Assert.Contains("Kopi", content);
+        var images = pdf.Pages[0].Resources.Elements.GetDictionary("/XObject")!.Elements.Values
+            .Select(x => ((PdfReference)x!).Value as PdfDictionary);
+        Assert.Contains(images, x => x!.Elements.GetName("/Subtype") == "/Image");
         File.Delete(path);
     }
 }

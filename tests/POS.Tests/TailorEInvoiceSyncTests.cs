@@ -8,6 +8,7 @@ using Xunit;
 
 namespace POS.Tests;
 
+[Collection("POS_EINVOICE_URL")]
 public class TailorEInvoiceSyncTests
 {
     internal static int AddCustomer(TestDb t, string name)
