@@ -78,4 +78,68 @@ public sealed class PromotionService
         db.SaveChanges();
         return ServiceResult.Ok("Promotion saved.", row.PromotionId, row.Code);
     }
+
+    /// <summary>
+    /// Applies the promotions active today to a sale's lines, highest priority first. Product rules
+    /// discount their item's line (Discount up, Amount down) or give free items; then the slab that
+    /// the bill's amount (after those) or total quantity reaches gives a bill discount, shared over
+    /// the lines by amount, or free items. Free items are added as lines at rate 0.
+    /// </summary>
+    public void ApplyToSale(List<SaleLineRequest> lines)
+    {
+        using var db = _factory.CreateDbContext();
+        var today = DateTime.Today;
+        var promotions = db.Promotions.AsNoTracking().Include(x => x.Slabs).Include(x => x.Products)
+            .Where(x => x.IsActive && x.StartDate <= today && x.EndDate >= today)
+            .OrderByDescending(x => x.Priority).ThenBy(x => x.Code).ToList();
+        var sold = lines.ToList();
+        void Free(int? itemId, decimal qty)
+        {
+            if (itemId is int id and > 0 && qty > 0) lines.Add(new SaleLineRequest { ItemId = id, Qty = qty });
+        }
+
+        foreach (var rule in promotions.SelectMany(x => x.Products).Where(x => x.IsActive))
+            foreach (var line in sold.Where(x => x.ItemId == rule.ItemId && x.Qty >= rule.MinLineQty))
+            {
+                if (rule.RuleType is "FREE_QTY" or "BUY_GET" && rule.BuyQty > 0)
+                    Free(rule.GetItemId is > 0 ? rule.GetItemId : line.ItemId, Math.Floor(line.Qty / rule.BuyQty) * rule.GetQty);
+                var off = rule.RuleType switch
+                {
+                    "DISCOUNT_PCT" => Math.Round(line.Amount * (rule.DiscountPct ?? 0) / 100m, 2),
+                    "DISCOUNT_AMT" => rule.DiscountAmount ?? 0,
+                    _ => 0
+                };
+                off = Math.Min(off, line.Amount);
+                line.Discount += off;
+                line.Amount -= off;
+            }
+
+        var total = sold.Sum(x => x.Amount);
+        decimal bill = 0;
+        foreach (var p in promotions)
+        {
+            var value = string.Equals(p.SlabBasis, "QTY", StringComparison.OrdinalIgnoreCase) ? sold.Sum(x => x.Qty) : total;
+            var slab = p.Slabs.Where(s => value >= s.FromValue && (s.ToValue is null or 0 || value <= s.ToValue))
+                .OrderByDescending(s => s.FromValue).FirstOrDefault();
+            if (slab?.BenefitType == "FREE_ITEM") Free(slab.FreeItemId, slab.FreeQty ?? 0);
+            bill += slab?.BenefitType switch
+            {
+                "PERCENT" => Math.Round(total * (slab.DiscountPct ?? 0) / 100m, 2),
+                "FIXED" => slab.DiscountAmount ?? 0,
+                _ => 0
+            };
+        }
+
+        // Each line takes its part of the bill discount; the last takes what rounding leaves.
+        bill = Math.Min(bill, total);
+        var shared = sold.Where(x => x.Amount > 0).ToList();
+        var left = bill;
+        for (var i = 0; i < shared.Count; i++)
+        {
+            var off = i == shared.Count - 1 ? left : Math.Round(bill * shared[i].Amount / total, 2);
+            left -= off;
+            shared[i].Discount += off;
+            shared[i].Amount -= off;
+        }
+    }
 }

@@ -122,6 +122,54 @@ public class CatalogStockTests
     }
 
     [Fact]
+    public void Active_promotions_give_line_and_bill_discounts_and_free_items_on_a_sale()
+    {
+        using var t = new TestDb();
+        var rice = t.AddItem("Rice", 400, 500, 20);
+        var soap = t.AddItem("Soap", 30, 45, 20);
+        var promotions = t.Get<PromotionService>();
+        Promotion Promo(string slabBasis) => new() { Code = promotions.NextCode(), Name = "Eid", SlabBasis = slabBasis, StartDate = DateTime.Today, EndDate = DateTime.Today.AddDays(5), IsActive = true };
+        Assert.True(promotions.Save(Promo("AMOUNT"), new() { new PromotionSlab { FromValue = 1000, BenefitType = "PERCENT", DiscountPct = 10 } }, new()).Success);
+        Assert.True(promotions.Save(Promo("QTY"), new() { new PromotionSlab { FromValue = 5, BenefitType = "FIXED", DiscountAmount = 50 } }, new()
+        {
+            new PromotionProduct { ItemId = soap, RuleType = "DISCOUNT_AMT", DiscountAmount = 20, IsActive = true },
+            new PromotionProduct { ItemId = soap, RuleType = "BUY_GET", BuyQty = 5, GetQty = 1, IsActive = true }
+        }).Success);
+
+        // As the sale page does: its lines, the promotions, then Checkout.
+        var lines = new List<SaleLineRequest>
+        {
+            new() { ItemId = rice, Qty = 2, SaleRate = 500, Amount = 1000 },
+            new() { ItemId = soap, Qty = 5, SaleRate = 45, Amount = 225 }
+        };
+        promotions.ApplyToSale(lines);
+        var r = t.Get<SaleService>().Checkout(new SaleRequest { PaymentMethod = PaymentMethod.Cash, Paid = 2000, Lines = lines });
+        Assert.True(r.Success, r.Message);
+
+        // Soap 225 − 20 = 205; bill 1205: 10 % (120.50) + 50 = 170.50, shared 141.49 and 29.01.
+        var sale = t.Get<SaleService>().GetSale(r.Id)!;
+        Assert.Equal(
+            new[] { (rice, 2m, 500m, 141.49m, 858.51m), (soap, 5m, 45m, 49.01m, 175.99m), (soap, 1m, 0m, 0m, 0m) },
+            sale.Details.OrderBy(x => x.SaleDetailId).Select(x => (x.ItemId, x.Qty, x.SaleRate, x.Discount, x.Amount)));
+        Assert.Equal(1034.50m, sale.GrandTotal);
+    }
+
+    [Fact]
+    public void A_promotion_out_of_its_dates_or_inactive_gives_nothing()
+    {
+        using var t = new TestDb();
+        var item = t.AddItem("Pen", 5, 10, 20);
+        var promotions = t.Get<PromotionService>();
+        var slab = new List<PromotionSlab> { new() { FromValue = 0, BenefitType = "FIXED", DiscountAmount = 5 } };
+        promotions.Save(new Promotion { Code = "PR-0001", Name = "Past", StartDate = DateTime.Today.AddDays(-9), EndDate = DateTime.Today.AddDays(-1), IsActive = true }, slab, new());
+        promotions.Save(new Promotion { Code = "PR-0002", Name = "Off", StartDate = DateTime.Today, EndDate = DateTime.Today, IsActive = false }, slab, new());
+
+        var lines = new List<SaleLineRequest> { new() { ItemId = item, Qty = 3, SaleRate = 10, Amount = 30 } };
+        promotions.ApplyToSale(lines);
+        Assert.Equal((0m, 30m), (Assert.Single(lines).Discount, lines[0].Amount));
+    }
+
+    [Fact]
     public void Loyalty_points_are_earned_redeemed_and_reversed_on_a_return()
     {
         using var t = new TestDb();

@@ -141,15 +141,7 @@ public partial class SalePosPage : UserControl
             PaymentMethod = PayBox.SelectedItem is PaymentMethod method ? method : PaymentMethod.Cash,
             Status = status,
             LoyaltyPointsToRedeem = Number(PointsBox.Text),
-            Lines = _lines.Select(x => new SaleLineRequest
-            {
-                ItemId = x.ItemId,
-                ItemBatchId = x.ItemBatchId,
-                Qty = x.Qty,
-                SaleRate = x.Rate,
-                Amount = x.Amount,
-                LineDescription = x.LineDescription,
-            }).ToList(),
+            Lines = SaleLines(status == SaleStatus.Complete),
         };
         var result = Session.Sales.Checkout(request);
         if (!result.Success)
@@ -183,6 +175,26 @@ public partial class SalePosPage : UserControl
         }
     }
 
+    /// <summary>
+    /// The page's lines for Checkout. On a completed sale the active promotions are applied: line
+    /// and bill discounts on the lines, free items as lines at rate 0. A held sale keeps the plain
+    /// lines, so that it gets the promotions when it is recalled and saved.
+    /// </summary>
+    private List<SaleLineRequest> SaleLines(bool promotions)
+    {
+        var lines = _lines.Select(x => new SaleLineRequest
+        {
+            ItemId = x.ItemId,
+            ItemBatchId = x.ItemBatchId,
+            Qty = x.Qty,
+            SaleRate = x.Rate,
+            Amount = x.Amount,
+            LineDescription = x.LineDescription,
+        }).ToList();
+        if (promotions) Session.Promotions.ApplyToSale(lines);
+        return lines;
+    }
+
     private void Clear()
     {
         _heldSaleId = null;
@@ -198,7 +210,8 @@ public partial class SalePosPage : UserControl
     private void Refresh()
     {
         LinesGrid.Items.Refresh();
-        TotalText.Text = $"Sub total {Session.Company.Currency} {_lines.Sum(x => x.Amount):N2}  ·  {_lines.Count} line(s)";
+        var lines = SaleLines(true);
+        TotalText.Text = $"Sub total {Session.Company.Currency} {lines.Sum(x => x.Amount):N2}  ·  promotion {lines.Sum(x => x.Discount):N2}  ·  {lines.Count} line(s)";
     }
 
     private void Show(string message, bool ok)
