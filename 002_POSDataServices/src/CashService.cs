@@ -38,9 +38,12 @@ public sealed class CashService
         using var db = _factory.CreateDbContext();
         var branch = ResolveBranchCode(db);
         var day = (date ?? DateTime.Today).Date;
-        EnsureDay(db, branch, day);
-        var row = GetDayRow(db, branch, day)!;
-        var opening = row.OpeningAmount;
+        // A day ahead gets no stored row, which would keep a stale opening: it opens with today's
+        // cash in hand.
+        var future = day > DateTime.Today;
+        if (!future)
+            EnsureDay(db, branch, day);
+        var opening = future ? ComputeSnapshot(db, branch).CashInHand : GetDayRow(db, branch, day)!.OpeningAmount;
         var tender = new ReportService(_factory, this).GetDailyTenderTotals(day);
         var next = day.AddDays(1);
 

@@ -659,7 +659,7 @@ public sealed class LanSyncService
         if (db.AuditLogs.Any(x => x.Module == "Sale" && x.Details == tag))
         {
             var existing = db.Sales.AsNoTracking()
-                .Where(x => x.InvoiceNo.StartsWith(invoice, StringComparison.Ordinal))
+                .Where(x => x.InvoiceNo.StartsWith(invoice))
                 .Select(x => x.InvoiceNo)
                 .FirstOrDefault();
             return JsonSerializer.Serialize(new { success = true, message = "Sale already on server.", invoiceNo = existing ?? invoice }, Json);
@@ -735,7 +735,7 @@ public sealed class LanSyncService
                 Module = "Sale",
                 Details = tag
             });
-            BumpCounterInvoiceNo(db, req.CounterId, serverInvoice);
+            BumpCounterInvoiceNo(db, req.CounterId, invoice);
             db.SaveChanges();
             tx.Commit();
 
@@ -770,13 +770,14 @@ public sealed class LanSyncService
         return $"{counterInvoice}-CT-{suffix}-{DateTime.UtcNow:HHmmssfff}";
     }
 
-    private static void BumpCounterInvoiceNo(PosDbContext db, int? counterId, string serverInvoice)
+    /// <summary>Takes the counter's own invoice number, not the server's "-CT-" form of it.</summary>
+    private static void BumpCounterInvoiceNo(PosDbContext db, int? counterId, string counterInvoice)
     {
         if (counterId is not int cid) return;
         var row = db.Counters.FirstOrDefault(x => x.CounterId == cid);
         if (row == null) return;
-        var noIdx = serverInvoice.LastIndexOf('-');
-        if (noIdx >= 0 && int.TryParse(serverInvoice[(noIdx + 1)..], out var n))
+        var noIdx = counterInvoice.LastIndexOf('-');
+        if (noIdx >= 0 && int.TryParse(counterInvoice[(noIdx + 1)..], out var n))
             row.NextInvoiceNo = Math.Max(row.NextInvoiceNo, n + 1);
     }
 

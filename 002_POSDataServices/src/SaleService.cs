@@ -369,8 +369,8 @@ public sealed class SaleService
 
     /// <summary>
     /// Each requested line is matched by item id to the first detail of that item. The quantity
-    /// must be above zero and no more than the quantity sold on that detail. A failure returns
-    /// before any save, so nothing is written.
+    /// must be above zero and no more than the quantity sold on that detail less what earlier
+    /// returns of the sale took back. A failure returns before any save, so nothing is written.
     /// </summary>
     public ServiceResult ReturnSale(int saleId, int? userId, IReadOnlyList<(int ItemId, decimal Qty)> lines)
     {
@@ -382,13 +382,17 @@ public sealed class SaleService
         if (sale is null) return ServiceResult.Fail("Sale not found.");
         if (sale.Status != SaleStatus.Complete) return ServiceResult.Fail("Only completed sales can be returned.");
 
-        // The return number is built from the local time to the second.
-        var ret = new SaleReturn { ReturnNo = $"SR-{DateTime.Now:yyyyMMddHHmmss}", ReturnDate = DateTime.Now, SaleId = saleId, UserId = userId };
+        // The return number is built from the local time to the second and the sale id.
+        var ret = new SaleReturn { ReturnNo = $"SR-{DateTime.Now:yyyyMMddHHmmss}-{saleId}", ReturnDate = DateTime.Now, SaleId = saleId, UserId = userId };
         var cfg = db.Configurations.First();
+        var returned = db.SaleReturns.AsNoTracking().Where(r => r.SaleId == saleId)
+            .SelectMany(r => r.Details).Select(x => new { x.ItemId, x.Qty }).ToList();
+        decimal ReturnedQty(int itemId) => returned.Where(x => x.ItemId == itemId).Sum(x => x.Qty)
+            + ret.Details.Where(x => x.ItemId == itemId).Sum(x => x.Qty);
         foreach (var line in lines)
         {
             var sd = sale.Details.FirstOrDefault(x => x.ItemId == line.ItemId);
-            if (sd is null || line.Qty <= 0 || line.Qty > sd.Qty)
+            if (sd is null || line.Qty <= 0 || line.Qty > sd.Qty - ReturnedQty(line.ItemId))
                 return ServiceResult.Fail("Invalid return quantity.");
 
             ret.Details.Add(new SaleReturnDetail
@@ -422,9 +426,9 @@ public sealed class SaleService
         }
 
         ret.TotalAmount = ret.Details.Sum(x => x.Amount);
-        // Compares each sold line only with the quantities in this return. Selling 3 and returning
-        // 3 marks the sale Returned; returning 2 leaves it Complete.
-        var fullyReturned = sale.Details.All(d => ret.Details.Where(x => x.ItemId == d.ItemId).Sum(x => x.Qty) >= d.Qty);
+        // Compares each sold line with this return and the earlier ones. Selling 3 and returning
+        // 3, at once or in parts, marks the sale Returned; returning 2 leaves it Complete.
+        var fullyReturned = sale.Details.All(d => ReturnedQty(d.ItemId) >= d.Qty);
         sale.Status = fullyReturned ? SaleStatus.Returned : SaleStatus.Complete;
         db.SaleReturns.Add(ret);
         // This save assigns the return's id before the loyalty adjustments run, and the second

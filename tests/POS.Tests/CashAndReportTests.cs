@@ -64,6 +64,10 @@ public class CashAndReportTests
         var today = cash.GetDailyCashBook();
         Assert.Equal(70m, today.Opening);
         Assert.Equal(70m, today.CashInHand);
+        // A day ahead keeps no balance row of its own: it opens with today's cash in hand as it stands.
+        Assert.Equal(70m, cash.GetDailyCashBook(DateTime.Today.AddDays(1)).Opening);
+        Assert.True(cash.SaveManualMovement(true, 30, DateTime.Today, null, null).Success);
+        Assert.Equal(100m, cash.GetDailyCashBook(DateTime.Today.AddDays(1)).Opening);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using POS.Core.Entities;
 using POS.Core.Enums;
 using POS.Core.Models;
 using POS.Data;
@@ -64,5 +65,26 @@ public class LanTests
         cfg.ApiPort = TestDb.FreePort();
         Assert.Equal("Could not download sales history from server.", LanSyncClient.PullSalesHistory(cfg, counter.Factory).Message);
         Assert.False(LanSyncClient.PullCatalog(cfg, counter.Factory).Success);
+    }
+
+    [Fact]
+    public void A_counter_sale_push_is_saved_once_and_a_clashing_invoice_keeps_the_counter_number()
+    {
+        using var server = new TestDb();
+        server.Configure(c => c.SystemMode = SystemMode.MainServer);
+        var item = server.AddItem("Soap", 30, 50, 10);
+        var counter = new Counter { CounterName = "C2" };
+        using (var db = server.Db()) { db.Counters.Add(counter); db.SaveChanges(); }
+        var lan = server.Get<LanSyncService>();
+        string Push(string uid) => lan.HandleHttp("POST", "/api/lan/sync/sale",
+            $"{{\"pushUid\":\"{uid}\",\"counterId\":{counter.CounterId},\"invoiceNo\":\"IN-26-C2-0000005\",\"lines\":[{{\"itemId\":{item},\"qty\":1,\"amount\":50}}]}}");
+
+        Assert.Contains("Sale saved on server.", Push("11112222"));
+        // A retry of the same push is acknowledged, not saved again.
+        Assert.Contains("Sale already on server.", Push("11112222"));
+        Assert.Contains("IN-26-C2-0000005-CT-33334444", Push("33334444"));
+        using var check = server.Db();
+        Assert.Equal(2, check.Sales.Count());
+        Assert.Equal(6, check.Counters.Single(x => x.CounterId == counter.CounterId).NextInvoiceNo);
     }
 }

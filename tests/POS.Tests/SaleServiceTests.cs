@@ -133,13 +133,14 @@ public class SaleServiceTests
         Assert.Equal(50m, sales.GetSaleReturn(part.Id)!.TotalAmount);
         Assert.Equal(SaleStatus.Complete, sales.GetSale(sale.Id)!.Status);
 
-        // Each return is weighed on its own: a second sale returned whole in one go is Returned.
-        var second = sales.Checkout(TwoLines(a, b));
-        var rest = sales.ReturnSale(second.Id, null, new[] { (a, 2m), (b, 1m) });
+        // Earlier returns count: one soap is left to return, and returning it with the rice
+        // completes the return.
+        Assert.Equal("Invalid return quantity.", sales.ReturnSale(sale.Id, null, new[] { (a, 2m) }).Message);
+        var rest = sales.ReturnSale(sale.Id, null, new[] { (a, 1m), (b, 1m) });
         Assert.True(rest.Success, rest.Message);
-        Assert.Equal(SaleStatus.Returned, sales.GetSale(second.Id)!.Status);
+        Assert.Equal(SaleStatus.Returned, sales.GetSale(sale.Id)!.Status);
         using var db = t.Db();
-        Assert.Equal(9m, db.ItemBatches.Single().Qty);
-        Assert.Equal("Only completed sales can be returned.", sales.ReturnSale(second.Id, null, new[] { (a, 1m) }).Message);
+        Assert.Equal(10m, db.ItemBatches.Single().Qty);
+        Assert.Equal("Only completed sales can be returned.", sales.ReturnSale(sale.Id, null, new[] { (a, 1m) }).Message);
     }
 }
