@@ -15,7 +15,7 @@ public static class EscPosReceipt
     {
         var bytes = new List<byte>();
         // 32 columns for paper up to 58 mm, otherwise 48. The same value picks the item table
-        // widths: at 48 it is 22+5+9+9 plus three separators.
+        // widths: at 48 it is 22+5+9+9 plus three separators, at 32 it is 11+4+7+7.
         var cols = job.PaperMm <= 58 ? 32 : 48;
         var thank = string.IsNullOrWhiteSpace(job.ThankYou) ? "Thank you" : job.ThankYou;
 
@@ -135,7 +135,7 @@ public static class EscPosReceipt
     }
 
     private static (int Name, int Qty, int Price, int Total) ItemTableCols(int cols) =>
-        cols > 32 ? (22, 5, 9, 9) : (12, 4, 7, 7);
+        cols > 32 ? (22, 5, 9, 9) : (11, 4, 7, 7);
 
     private static string ItemTableRule(int cols) => new('-', cols);
 

@@ -28,7 +28,7 @@ public static class EscPosTailor
         var headLines = TextLines(shop, order, cutting, cols);
         // The centred block ends at index headLen. HeaderLineCount must match the lines TextLines
         // writes before the heading's rule.
-        var headLen = HeaderLineCount(shop);
+        var headLen = HeaderLineCount(shop, cols);
         for (var i = 0; i < headLines.Count; i++)
         {
             // Alignment is sent only where it changes, since ESC a persists.
@@ -46,11 +46,13 @@ public static class EscPosTailor
         return bytes.ToArray();
     }
 
-    private static int HeaderLineCount(Company shop)
+    private static int HeaderLineCount(Company shop, int cols)
     {
         var n = 3; // shop, heading, copy caption
-        // The address counts as one line here, even though TextLines wraps it.
-        if (!string.IsNullOrWhiteSpace(shop.Address)) n++;
+        // The address counts as the lines TextLines wraps it into.
+        var address = new List<string>();
+        if (!string.IsNullOrWhiteSpace(shop.Address)) Wrap(address, shop.Address.Trim(), cols);
+        n += address.Count;
         if (!string.IsNullOrWhiteSpace(shop.Mobile)) n++;
         if (!string.IsNullOrWhiteSpace(shop.Email)) n++;
         return n;

@@ -72,9 +72,10 @@ public class PrintingAndMenuTests
 
         var bytes = EscPosReceipt.Build(job);
         var text = Encoding.UTF8.GetString(bytes);
-        // At 58 mm the name column is 12 wide, so the long name wraps onto a second row.
-        Assert.Contains("Paracetamol     2   50.00  100.00", text);
-        Assert.Contains("\n500mg tablet", text);
+        // At 58 mm the item row fills the 32 columns: the name column is 11 wide, so the long
+        // name wraps onto further rows.
+        Assert.Contains("\nParacetamol    2   50.00  100.00\n", text);
+        Assert.Contains("\n 500mg tabl", text);
         Assert.Contains("Saline", text);
         Assert.Matches(@"TOTAL +130\.00", text);
         Assert.Matches(@"Change +70\.00", text);
