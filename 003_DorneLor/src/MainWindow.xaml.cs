@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         ConfigureCloudSyncTimer();
         if (_module == "ADMIN")
         {
-            BuildPages("ADMIN");
+            RefreshPages();
         }
     }
     private bool _opening, _menuHidden;
@@ -165,7 +165,9 @@ public partial class MainWindow : Window
                     RefreshChrome();
                     if (_module == "SALE" && _slug == "dashboard")
                     {
-                        BuildPages("SALE");
+                        // The dashboard is built again too, so it shows the pulled data.
+                        RefreshPages();
+                        ShowPage(PageFactory.Create(_module, _slug));
                     }
                 }
                 catch
@@ -201,7 +203,7 @@ public partial class MainWindow : Window
                         ConfigureCloudSyncTimer();
                         if (_module == "ADMIN")
                         {
-                            BuildPages("ADMIN");
+                            RefreshPages();
                         }
                     });
                     return;

@@ -138,7 +138,7 @@ public static class Session
             var host = Services!.GetRequiredService<PosLanServerHost>();
             host.Start(port);
             LanStartHint = host.IsListening
-                ? $"LAN listening (engine 3): port(s) {string.Join(", ", host.ActivePorts)}. Ping must show \"lanEngine\":3 — http://127.0.0.1:{defaultHjPort}/api/lan/ping"
+                ? $"LAN listening (engine 3): port(s) {string.Join(", ", host.ActivePorts)}. Ping must show \"lanEngine\":3 — http://127.0.0.1:{port}/api/lan/ping"
                 : $"LAN did not start. Stop ALL DorneLor → Rebuild → Server mode. {PosLanServerHost.LastStartError}";
         }
         catch (Exception ex)

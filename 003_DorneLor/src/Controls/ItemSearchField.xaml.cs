@@ -64,11 +64,12 @@ public partial class ItemSearchField : UserControl
     public void Clear()
     {
         SelectedItemId = 0;
-        // The lock stops the cleared text from triggering a search; HideHits then closes the
-        // panel.
+        // The lock stops the cleared text from triggering a search, so the old hits are dropped
+        // here and HideHits then closes the panel.
         _pickLock = true;
         SearchBox.Clear();
         _pickLock = false;
+        _hits = new List<Item>();
         HideHits();
     }
 

@@ -40,7 +40,7 @@ public static class AppTheme
             "indigo" => "sky",
             "blue" => "mint",
             "purple" => "custom",
-            _ => id!,
+            _ => key,
         };
         return All.FirstOrDefault(x => string.Equals(x.Id, key, StringComparison.OrdinalIgnoreCase)) ?? All[0];
     }

@@ -88,9 +88,10 @@ public static class CounterClientNetworkHelper
             return true;
         }
 
-        // Retry with elevation only on access denied. Other netsh errors return false without a
-        // UAC prompt.
-        if (r.Output.Contains("access is denied", StringComparison.OrdinalIgnoreCase))
+        // Retry with elevation only on access denied or a request for elevation. Other netsh
+        // errors return false without a UAC prompt.
+        if (r.Output.Contains("access is denied", StringComparison.OrdinalIgnoreCase)
+            || r.Output.Contains("requires elevation", StringComparison.OrdinalIgnoreCase))
         {
             var admin = RunNetsh(args, elevate: true);
             return admin.ExitCode == 0;

@@ -19,6 +19,6 @@ public static class CounterUiHelper
     public static void SetReadOnly(Control control, bool readOnly = true)
     {
         control.IsEnabled = !readOnly;
-        if (readOnly) control.Opacity = 0.65;
+        control.Opacity = readOnly ? 0.65 : 1;
     }
 }

@@ -85,6 +85,10 @@ public partial class PurchaseLineWindow : Window
     {
         if (e.Key != Key.Enter) return;
         e.Handled = true;
+        // The picker takes typed text into SelectedDate on its own Enter, which this handler
+        // stops, so the text is taken here: blank clears it and a date replaces it.
+        if (string.IsNullOrWhiteSpace(ExpiryBox.Text)) ExpiryBox.SelectedDate = null;
+        else if (DateTime.TryParse(ExpiryBox.Text, out var typed)) ExpiryBox.SelectedDate = typed;
         // Enter in the expiry field confirms the dialog, the same as pressing OK.
         Ok_Click(sender, e);
     }

@@ -223,11 +223,11 @@ public partial class ConfigurationPage : UserControl
     private void AllowLan_Click(object sender, RoutedEventArgs e)
     {
         // Out-of-range ports fall back to 5050. For example, ApiPort 0 opens 5050 and then 5000.
-        // When the configured port is 5000 itself, the second rule is skipped and counted as a
-        // success.
+        // When the configured port is 5000 itself, the second rule is skipped and only the first
+        // one counts.
         int port = Session.Config.ApiPort is >= 1 and <= 65535 ? Session.Config.ApiPort : 5050;
         var (ok5050, msg5050) = LanFirewallHelper.AllowPrivateLanPort(port);
-        var (ok5000, msg5000) = port == 5000 ? (true, "") : LanFirewallHelper.AllowPrivateLanPort(5000);
+        var (ok5000, msg5000) = port == 5000 ? (false, "") : LanFirewallHelper.AllowPrivateLanPort(5000);
         // Success of either rule counts as success, so the message and the host start depend on at
         // least one rule being added.
         bool ok = ok5050 || ok5000;

@@ -132,7 +132,17 @@ public partial class EInvoicePage : UserControl
         // A cancelled dialog writes nothing and leaves the message unchanged.
         if (dialog.ShowDialog() != true) return;
         // UTF8Encoding(true) writes a byte-order mark, so spreadsheet readers detect UTF-8 text.
-        System.IO.File.WriteAllText(dialog.FileName, content, new System.Text.UTF8Encoding(true));
+        // A file locked by another program or a read-only folder is shown on the page.
+        try
+        {
+            System.IO.File.WriteAllText(dialog.FileName, content, new System.Text.UTF8Encoding(true));
+        }
+        catch (Exception ex)
+        {
+            MessageText.Text = "Save failed: " + ex.Message;
+            MessageText.Foreground = new SolidColorBrush(Color.FromRgb(185, 28, 28));
+            return;
+        }
         MessageText.Text = "Saved: " + dialog.FileName;
         MessageText.Foreground = new SolidColorBrush(Color.FromRgb(15, 118, 110));
     }

@@ -36,6 +36,8 @@ public partial class StockLedgerPage : UserControl
         Loaded += (_, _) =>
         {
             RangeText.Text = "Select an item, then Find.";
+            _rows = [];
+            _total = 0;
             Grid.ItemsSource = null;
             PrevBtn.IsEnabled = false;
             NextBtn.IsEnabled = false;

@@ -150,7 +150,7 @@ public partial class StockPage : UserControl
         }
     }
 
-    private static void SaveCsv(string fileName, string csv)
+    private void SaveCsv(string fileName, string csv)
     {
         var dialog = new SaveFileDialog
         {
@@ -161,8 +161,15 @@ public partial class StockPage : UserControl
         if (dialog.ShowDialog() != true)
             return;
         // UTF8Encoding(true) writes a byte-order mark, so spreadsheet programs open non-ASCII item
-        // names as UTF-8.
-        File.WriteAllText(dialog.FileName, csv, new UTF8Encoding(true));
+        // names as UTF-8. A locked file or read-only folder is shown in OpeningCsvText.
+        try
+        {
+            File.WriteAllText(dialog.FileName, csv, new UTF8Encoding(true));
+        }
+        catch (Exception ex)
+        {
+            OpeningCsvText.Text = "CSV save failed: " + ex.Message;
+        }
     }
 
     private void Print_Click(object sender, RoutedEventArgs e)

@@ -322,12 +322,11 @@ namespace DorneLor.Pages.Master
         private void Update_Click(object sender, RoutedEventArgs e) => Save(update: true);
 
         /// <summary>
-        /// Save always creates a new item: clearing _id here makes Save ignore the loaded record,
-        /// while Update keeps _id and writes over it.
+        /// Save always creates a new item: it passes id 0 and ignores the loaded record, which
+        /// stays loaded for a later Update, while Update passes _id and writes over it.
         /// </summary>
         private void Save(bool update)
         {
-            if (!update) _id = 0;
             // A value that fails to parse stays 0 and is saved as 0.
             decimal.TryParse(BuyBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var buy);
             decimal.TryParse(SaleBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var sale);
@@ -338,7 +337,7 @@ namespace DorneLor.Pages.Master
 
             var result = Session.Catalog.SaveItem(new Item
             {
-                ItemId = _id,
+                ItemId = update ? _id : 0,
                 ItemCode = string.IsNullOrWhiteSpace(CodeBox.Text)
                     ? IsWeightBarcode()
                         ? Session.Catalog.NextWeightItemCode()
@@ -479,12 +478,20 @@ namespace DorneLor.Pages.Master
             }
         }
 
-        private static void SaveCsv(string fileName, string csv)
+        private void SaveCsv(string fileName, string csv)
         {
             var dlg = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = fileName, Title = "Save item CSV" };
             if (dlg.ShowDialog() != true) return;
-            // The true argument writes a UTF-8 byte-order mark at the start of the file.
-            File.WriteAllText(dlg.FileName, csv, new System.Text.UTF8Encoding(true));
+            // The true argument writes a UTF-8 byte-order mark at the start of the file. A locked
+            // file or read-only folder is shown in CsvText.
+            try
+            {
+                File.WriteAllText(dlg.FileName, csv, new System.Text.UTF8Encoding(true));
+            }
+            catch (System.Exception ex)
+            {
+                CsvText.Text = "CSV save failed: " + ex.Message;
+            }
         }
     }
 }

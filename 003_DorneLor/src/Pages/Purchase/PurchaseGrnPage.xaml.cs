@@ -306,10 +306,8 @@ public partial class PurchaseGrnPage : System.Windows.Controls.UserControl
             if (id > 0)
             {
                 SupplierBox.SelectedItem = _suppliers.FirstOrDefault(x => x.SupplierId == id) ?? _blank;
-                return;
             }
-
-            if (string.IsNullOrWhiteSpace(SupplierBox.Text) || SupplierBox.Text.Equals(_blank.SupplierName, StringComparison.OrdinalIgnoreCase))
+            else if (string.IsNullOrWhiteSpace(SupplierBox.Text) || SupplierBox.Text.Equals(_blank.SupplierName, StringComparison.OrdinalIgnoreCase))
             {
                 SupplierBox.SelectedItem = _blank;
             }

@@ -24,15 +24,21 @@ public partial class TailorCategoryPage : UserControl
     private void ReloadGrid()
     {
         Grid.ItemsSource = Session.Tailor.Categories(false)
-            .Select(x => new { x.TailorCategoryId, x.Name, PriceText = x.Price.ToString("N2"), ActiveText = x.IsActive ? "Yes" : "No" })
+            .Select(x => new { x.TailorCategoryId, x.Name, PriceText = x.Price.ToString("N2", CultureInfo.InvariantCulture), ActiveText = x.IsActive ? "Yes" : "No" })
             .ToList();
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        // The TryParse result is ignored, so text that does not parse is saved as price 0.
+        // A blank price is saved as 0; other text that does not parse is refused.
         // NumberStyles.Any lets "1,250.00" read as 1250.
-        decimal.TryParse(PriceBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var price);
+        if (!decimal.TryParse(PriceBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var price)
+            && !string.IsNullOrWhiteSpace(PriceBox.Text))
+        {
+            MessageText.Text = "Enter a valid price.";
+            MessageText.Foreground = new SolidColorBrush(Color.FromRgb(185, 28, 28));
+            return;
+        }
         var res = Session.Tailor.SaveCategory(_id, NameBox.Text, price, ActiveBox.IsChecked == true);
         MessageText.Text = res.Message;
         MessageText.Foreground = new SolidColorBrush(res.Success ? Color.FromRgb(15, 118, 110) : Color.FromRgb(185, 28, 28));
@@ -83,7 +89,8 @@ public partial class TailorCategoryPage : UserControl
         var active = l.GetType().GetProperty("ActiveText")!.GetValue(l)!.ToString()!;
         _id = (int)idProp;
         NameBox.Text = name;
-        // Price comes back as the N2 grid text, e.g. "1,250.00", and Save parses it back.
+        // Price comes back as the invariant N2 grid text, e.g. "1,250.00", and Save parses it
+        // back with the same culture.
         PriceBox.Text = price;
         ActiveBox.IsChecked = active == "Yes";
     }

@@ -139,9 +139,15 @@ namespace DorneLor.Pages.Tailor
         private void Save_Click(object sender, RoutedEventArgs e)
         {
             decimal price;
-            // Invariant culture with NumberStyles.Any, so "1,250.50" gives 1250.50; text that does
-            // not parse leaves price at 0.
-            decimal.TryParse(PriceBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out price);
+            // Invariant culture with NumberStyles.Any, so "1,250.50" gives 1250.50; a blank box is
+            // price 0, and other text that does not parse is refused.
+            if (!decimal.TryParse(PriceBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out price)
+                && !string.IsNullOrWhiteSpace(PriceBox.Text))
+            {
+                MessageText.Text = "Enter a valid price.";
+                MessageText.Foreground = new SolidColorBrush(Color.FromRgb(185, 28, 28));
+                return;
+            }
             var dto = new TailorCategoryDto
             {
                 TailorCategoryId = _categoryId,
