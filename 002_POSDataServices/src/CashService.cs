@@ -153,6 +153,9 @@ public sealed class CashService
     {
         var branch = NormalizeBranch(branchCode);
         var day = (asOfDate ?? DateTime.Today).Date;
+        // A day ahead is taken as today, so no row with a stale opening is stored for it.
+        if (day > DateTime.Today)
+            day = DateTime.Today;
         EnsureDay(db, branch, day);
         var row = GetDayRow(db, branch, day)!;
         var net = ComputeTodayNet(db, branch, day);
