@@ -55,8 +55,7 @@ public static class EscPosReceipt
 
         for (var i = 0; i < job.Lines.Count; i++)
         {
-            var line = job.Lines[i];
-            AppendItemTableLine(Text, cols, line);
+            AppendItemTableLine(Text, cols, job.Lines[i]);
             // A rule goes between items but not after the last, because the closing rule follows
             // the loop.
             if (i < job.Lines.Count - 1)
@@ -116,8 +115,7 @@ public static class EscPosReceipt
         {
             using var gen = new QRCodeGenerator();
             using var data = gen.CreateQrCode(QrText(job), QRCodeGenerator.ECCLevel.M);
-            var png = new PngByteQRCode(data);
-            return Convert.ToBase64String(png.GetGraphic(3));
+            return Convert.ToBase64String(new PngByteQRCode(data).GetGraphic(3));
         }
         catch
         {
@@ -205,22 +203,22 @@ public static class EscPosReceipt
     private static void AppendQr(List<byte> bytes, string payload, byte moduleSize)
     {
         // Model 2, module size, error correction L
-        var moduleSizeClamped = (byte)Math.Clamp(moduleSize, (byte)2, (byte)4);
+        var moduleSizeClamped = Math.Clamp(moduleSize, (byte)2, (byte)4);
         // The length sent to the printer counts UTF-8 bytes, not chars.
         var payloadBytes = Encoding.UTF8.GetBytes(payload);
         // pL/pH count the three bytes 0x31 0x50 0x30 plus the payload, low byte first. 100 bytes
         // give 103: pL 0x67, pH 0x00. Two bytes hold at most 65535.
         var storeLen = payloadBytes.Length + 3;
 
-        void D(params byte[] cmd) => bytes.AddRange(cmd);
+        void Cmd(params byte[] cmd) => bytes.AddRange(cmd);
 
-        D(0x1D, 0x28, 0x6B, 0x04, 0x00, 0x31, 0x41, 0x32, 0x00);
-        D(0x1D, 0x28, 0x6B, 0x03, 0x00, 0x31, 0x43, moduleSizeClamped);
-        D(0x1D, 0x28, 0x6B, 0x03, 0x00, 0x31, 0x45, 0x30);
-        D(0x1D, 0x28, 0x6B, (byte)(storeLen & 0xFF), (byte)((storeLen >> 8) & 0xFF), 0x31, 0x50, 0x30);
+        Cmd(0x1D, 0x28, 0x6B, 0x04, 0x00, 0x31, 0x41, 0x32, 0x00);
+        Cmd(0x1D, 0x28, 0x6B, 0x03, 0x00, 0x31, 0x43, moduleSizeClamped);
+        Cmd(0x1D, 0x28, 0x6B, 0x03, 0x00, 0x31, 0x45, 0x30);
+        Cmd(0x1D, 0x28, 0x6B, (byte)(storeLen & 0xFF), (byte)((storeLen >> 8) & 0xFF), 0x31, 0x50, 0x30);
         bytes.AddRange(payloadBytes);
         // Print-symbol has to come after store-data, because it prints what was last stored.
-        D(0x1D, 0x28, 0x6B, 0x03, 0x00, 0x31, 0x51, 0x30);
+        Cmd(0x1D, 0x28, 0x6B, 0x03, 0x00, 0x31, 0x51, 0x30);
         bytes.Add(0x0A);
     }
 }

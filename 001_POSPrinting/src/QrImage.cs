@@ -11,7 +11,6 @@ public static class QrImage
     {
         using var gen = new QRCodeGenerator();
         using var data = gen.CreateQrCode(text ?? "", QRCodeGenerator.ECCLevel.M);
-        var png = new PngByteQRCode(data);
-        return png.GetGraphic(pixelsPerModule);
+        return new PngByteQRCode(data).GetGraphic(pixelsPerModule);
     }
 }
