@@ -162,7 +162,7 @@ public sealed class AdminService
         {
             Tailor = cfg.BusinessType == BusinessType.TailorShop,
             Stock = cfg.StockMode.TracksStock(),
-            Medicine = cfg.BusinessType is BusinessType.Pharmacy or BusinessType.Hospital,
+            Medicine = cfg.BusinessType is BusinessType.MedicineShop or BusinessType.BothMedicineAndGrocery,
             EInvoice = EInvoiceService.IsActive(cfg),
             OnlineSync = cfg.LicenseOnlineSyncEnabled
         });

@@ -255,7 +255,7 @@ public sealed class CashService
 
         // Only posted sales paid by cash count, and only the amount paid on them.
         var saleCash = db.Sales.AsNoTracking()
-            .Where(x => x.Status == PostableStatus.Posted && x.SaleDate >= day && x.SaleDate < next
+            .Where(x => x.Status == SaleStatus.Complete && x.SaleDate >= day && x.SaleDate < next
                         && x.PaymentMethod == PaymentMethod.Cash)
             .Select(x => x.Paid)
             .ToList()

@@ -30,7 +30,7 @@ public static class LanSyncClient
 
     public static ServiceResult PullCatalog(AppConfiguration config, IDbContextFactory<PosDbContext> factory)
     {
-        if (config.SystemMode != SystemMode.Counter)
+        if (config.SystemMode != SystemMode.CounterClient)
         {
             return ServiceResult.Fail("LAN catalog pull is for Counter mode only.");
         }
@@ -96,7 +96,7 @@ public static class LanSyncClient
     /// <summary>Live dashboard from server (Counter mode only).</summary>
     public static DashboardSnapshot? FetchServerDashboard(AppConfiguration config)
     {
-        if (config.SystemMode != SystemMode.Counter)
+        if (config.SystemMode != SystemMode.CounterClient)
         {
             return null;
         }
@@ -166,7 +166,7 @@ public static class LanSyncClient
 
     public static ServiceResult PullSalesHistory(AppConfiguration config, IDbContextFactory<PosDbContext> factory)
     {
-        if (config.SystemMode != SystemMode.Counter)
+        if (config.SystemMode != SystemMode.CounterClient)
         {
             // Outside Counter mode this is a success with nothing done, unlike PullCatalog, which
             // fails.
@@ -203,7 +203,7 @@ public static class LanSyncClient
 
     public static ServiceResult PullPurchaseHistory(AppConfiguration config, IDbContextFactory<PosDbContext> factory)
     {
-        if (config.SystemMode != SystemMode.Counter)
+        if (config.SystemMode != SystemMode.CounterClient)
         {
             return ServiceResult.Ok();
         }

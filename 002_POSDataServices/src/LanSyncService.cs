@@ -127,7 +127,7 @@ public sealed class LanSyncService
     {
         using var db = _factory.CreateDbContext();
         var cfg = db.Configurations.AsNoTracking().First();
-        if (cfg.SystemMode is not (SystemMode.Standalone or SystemMode.MainServer))
+        if (cfg.SystemMode is not (SystemMode.SingleCounter or SystemMode.MainServer))
             return Fail("This PC is not the shop server.");
 
         var company = db.Companies.AsNoTracking().First();
@@ -204,7 +204,7 @@ public sealed class LanSyncService
     {
         using var db = _factory.CreateDbContext();
         var cfg = db.Configurations.AsNoTracking().First();
-        if (cfg.SystemMode is not (SystemMode.Standalone or SystemMode.MainServer))
+        if (cfg.SystemMode is not (SystemMode.SingleCounter or SystemMode.MainServer))
             return Fail("This PC is not the shop server.");
 
         var snap = new ReportService(_factory, new CashService(_factory)).Dashboard();
@@ -216,12 +216,12 @@ public sealed class LanSyncService
     {
         using var db = _factory.CreateDbContext();
         var cfg = db.Configurations.AsNoTracking().First();
-        if (cfg.SystemMode is not (SystemMode.Standalone or SystemMode.MainServer))
+        if (cfg.SystemMode is not (SystemMode.SingleCounter or SystemMode.MainServer))
             return Fail("This PC is not the shop server.");
 
         var sales = db.Sales.AsNoTracking()
             .Include(x => x.Details)
-            .Where(x => x.Status == SaleStatus.Normal)
+            .Where(x => x.Status == SaleStatus.Complete)
             .OrderByDescending(x => x.SaleDate)
             .Take(400)
             .ToList()
@@ -236,7 +236,7 @@ public sealed class LanSyncService
     {
         using var db = _factory.CreateDbContext();
         var cfg = db.Configurations.AsNoTracking().First();
-        if (cfg.SystemMode is not (SystemMode.Standalone or SystemMode.MainServer))
+        if (cfg.SystemMode is not (SystemMode.SingleCounter or SystemMode.MainServer))
             return Fail("This PC is not the shop server.");
 
         var purchases = db.Purchases.AsNoTracking()
@@ -282,7 +282,7 @@ public sealed class LanSyncService
                 Paid = s.Paid,
                 ChangeAmount = s.ChangeAmount,
                 PaymentMethod = (PaymentMethod)s.PaymentMethod,
-                Status = SaleStatus.Normal
+                Status = SaleStatus.Complete
             };
             db.Sales.Add(sale);
             db.SaveChanges();
@@ -605,7 +605,7 @@ public sealed class LanSyncService
             cfg.ShopSetupDone = true;
         if (!string.IsNullOrWhiteSpace(payload.LocationName))
             cfg.LicenseLocationName = payload.LocationName.Trim();
-        cfg.SystemMode = SystemMode.Counter;
+        cfg.SystemMode = SystemMode.CounterClient;
         cfg.ServerIp = localConfig.ServerIp ?? cfg.ServerIp;
         cfg.CounterName = localConfig.CounterName ?? cfg.CounterName;
         cfg.ApiPort = localConfig.ApiPort > 0 ? localConfig.ApiPort : cfg.ApiPort;
@@ -640,7 +640,7 @@ public sealed class LanSyncService
 
         using var db = _factory.CreateDbContext();
         var cfg = db.Configurations.AsNoTracking().First();
-        if (cfg.SystemMode is not (SystemMode.Standalone or SystemMode.MainServer))
+        if (cfg.SystemMode is not (SystemMode.SingleCounter or SystemMode.MainServer))
             return Fail("This PC is not the shop server.");
 
         var mac = (req.CounterMac ?? "").Trim().ToUpperInvariant();
@@ -696,7 +696,7 @@ public sealed class LanSyncService
                 Paid = req.Paid,
                 ChangeAmount = req.ChangeAmount,
                 PaymentMethod = (PaymentMethod)req.PaymentMethod,
-                Status = SaleStatus.Normal
+                Status = SaleStatus.Complete
             };
             db.Sales.Add(sale);
             db.SaveChanges();

@@ -27,7 +27,7 @@ public sealed class ReportService
         var monthStart = new DateTime(today.Year, today.Month, 1);
         // Every paid sale is loaded once; the today and month lists are both filtered from this
         // in-memory list.
-        var activeSales = db.Sales.AsNoTracking().Where(x => x.Status == InvoiceStatus.Paid).ToList();
+        var activeSales = db.Sales.AsNoTracking().Where(x => x.Status == SaleStatus.Complete).ToList();
         var todayList = activeSales.Where(x => x.SaleDate.Date == today).ToList();
         var monthList = activeSales.Where(x => x.SaleDate >= monthStart).ToList();
         var monthIds = monthList.Select(x => x.SaleId).ToHashSet();
@@ -69,7 +69,7 @@ public sealed class ReportService
 
         // Only a LAN counter merges in the server's figures. If the fetch returns null, the local
         // snapshot is returned unchanged.
-        if (config.SystemMode != POS.Core.Enums.SystemMode.LanCounter)
+        if (config.SystemMode != POS.Core.Enums.SystemMode.CounterClient)
             return snapshot;
 
         var server = LanSyncClient.FetchServerDashboard(config);
@@ -82,7 +82,7 @@ public sealed class ReportService
         var next = day.AddDays(1);
         using var db = _factory.CreateDbContext();
         var sales = db.Sales.AsNoTracking()
-            .Where(x => x.Status == InvoiceStatus.Paid && x.SaleDate >= day && x.SaleDate < next)
+            .Where(x => x.Status == SaleStatus.Complete && x.SaleDate >= day && x.SaleDate < next)
             .Select(x => new { x.PaymentMethod, x.GrandTotal })
             .ToList();
 
@@ -124,7 +124,7 @@ public sealed class ReportService
     {
         using var db = _factory.CreateDbContext();
         var q = db.Sales.AsNoTracking().Include(x => x.Customer).Include(x => x.User).Include(x => x.Counter)
-            .Where(x => x.SaleDate.Date == date.Date && x.Status == InvoiceStatus.Paid);
+            .Where(x => x.SaleDate.Date == date.Date && x.Status == SaleStatus.Complete);
         // A null or non-positive id means no filter on that field.
         if (userId.HasValue && userId.Value > 0) q = q.Where(x => x.UserId == userId);
         if (counterId.HasValue && counterId.Value > 0) q = q.Where(x => x.CounterId == counterId);
@@ -137,7 +137,7 @@ public sealed class ReportService
         var end = start.AddMonths(1);
         using var db = _factory.CreateDbContext();
         return db.Sales.AsNoTracking().Include(x => x.Customer)
-            .Where(x => x.SaleDate >= start && x.SaleDate < end && x.Status == InvoiceStatus.Paid).OrderBy(x => x.SaleDate).ToList();
+            .Where(x => x.SaleDate >= start && x.SaleDate < end && x.Status == SaleStatus.Complete).OrderBy(x => x.SaleDate).ToList();
     }
 
     /// <summary>Paginated page + total row count + month total.</summary>
@@ -153,7 +153,7 @@ public sealed class ReportService
         var end = start.AddMonths(1);
         using var db = _factory.CreateDbContext();
         var baseQuery = db.Sales.AsNoTracking().Include(x => x.Customer)
-            .Where(x => x.SaleDate >= start && x.SaleDate < end && x.Status == InvoiceStatus.Paid);
+            .Where(x => x.SaleDate >= start && x.SaleDate < end && x.Status == SaleStatus.Complete);
 
         // Total and MonthTotal cover the whole month whatever page is requested.
         var total = baseQuery.Count();
@@ -250,7 +250,7 @@ public sealed class ReportService
             .Include(x => x.Details)
             .Where(x => x.SaleDate >= start &&
                         x.SaleDate < end &&
-                        (x.Status == InvoiceStatus.Paid || x.Status == InvoiceStatus.Draft))
+                        (x.Status == SaleStatus.Complete || x.Status == SaleStatus.Hold))
             .ToList();
 
         var returns = db.SaleReturns.AsNoTracking()
@@ -314,7 +314,7 @@ public sealed class ReportService
             .Include(x => x.Item)
             .Include(x => x.Sale)
             .Where(x => x.Sale != null &&
-                        x.Sale.Status == InvoiceStatus.Paid &&
+                        x.Sale.Status == SaleStatus.Complete &&
                         x.Sale.SaleDate >= from &&
                         x.Sale.SaleDate < to.Date.AddDays(1))
             .ToList()

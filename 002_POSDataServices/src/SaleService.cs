@@ -100,11 +100,11 @@ public sealed class SaleService
             var company = db.Companies.First();
             // In counter mode, a missing counter is resolved here and written back into the
             // request.
-            if (cfg.SystemMode == SystemMode.CounterOrGodown && !request.CounterId.HasValue)
+            if (cfg.SystemMode == SystemMode.CounterClient && !request.CounterId.HasValue)
                 request.CounterId = CounterSaleService.ResolveSaleCounterId(db, cfg);
             // Stock is checked only in offline-stock mode and only for completed sales, so held
             // sales never reserve or check stock.
-            if (cfg.StockMode == StockMode.OfflineStock && request.Status == SaleStatus.Complete)
+            if (cfg.StockMode == StockMode.NotAllowed && request.Status == SaleStatus.Complete)
             {
                 foreach (var line in request.Lines)
                 {
@@ -179,7 +179,7 @@ public sealed class SaleService
                 // expiry is chosen and its purchase price becomes the cost.
                 var costRate = line.CostRate > 0 ? line.CostRate : item.BuyPrice;
                 var batchId = line.ItemBatchId;
-                if (batchId is null && item.ItemType == ItemType.InHouse)
+                if (batchId is null && item.ItemType == ItemType.Normal)
                 {
                     var oldest = db.ItemBatches.Where(x => x.ItemId == item.ItemId && x.Qty > 0).OrderBy(x => x.ExpiryDate).FirstOrDefault();
                     batchId = oldest?.ItemBatchId;
@@ -309,7 +309,7 @@ public sealed class SaleService
                 if (request.Status == SaleStatus.Complete)
                 {
                     new EInvoiceService(_factory).EnqueueCompletedSale(sale.SaleId);
-                    if (cfg.SystemMode == SystemMode.CounterOrGodown)
+                    if (cfg.SystemMode == SystemMode.CounterClient)
                         CounterLanSales.PushAfterLocalSave(_factory, sale.SaleId);
                 }
                 return ServiceResult.Ok("Sale saved.", sale.SaleId, invoiceNo);
@@ -362,7 +362,7 @@ public sealed class SaleService
 
         db.SaveChanges();
         new EInvoiceService(_factory).EnqueueCompletedSale(sale.SaleId);
-        if (cfg.SystemMode == SystemMode.CounterOrGodown)
+        if (cfg.SystemMode == SystemMode.CounterClient)
             CounterLanSales.PushAfterLocalSave(_factory, sale.SaleId);
         return ServiceResult.Ok("Held sale completed.", sale.SaleId, sale.InvoiceNo);
     }

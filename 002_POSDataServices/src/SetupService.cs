@@ -29,9 +29,9 @@ public sealed class SetupService
     public ServiceResult SaveInitialConfiguration(BusinessType businessType, StockMode stockMode, SystemMode systemMode,
         string? serverIp, string? counterName, string? country, string? locationCode, string? locationName = null)
     {
-        if (systemMode == SystemMode.Counter && string.IsNullOrWhiteSpace(serverIp))
+        if (systemMode == SystemMode.CounterClient && string.IsNullOrWhiteSpace(serverIp))
             return ServiceResult.Fail("Enter the server PC's IP address.");
-        if (systemMode == SystemMode.Counter && string.IsNullOrWhiteSpace(counterName))
+        if (systemMode == SystemMode.CounterClient && string.IsNullOrWhiteSpace(counterName))
             return ServiceResult.Fail("Enter a counter name.");
 
         using var db = _factory.CreateDbContext();

@@ -117,7 +117,7 @@ public partial class MainWindow : Window
     {
         // The timer is stopped first, so leaving LanSub mode leaves it off.
         _lanCatalogTimer.Stop();
-        if (Session.Config.SystemMode != SystemMode.LanSub)
+        if (Session.Config.SystemMode != SystemMode.CounterClient)
         {
             return;
         }
@@ -742,7 +742,7 @@ public partial class MainWindow : Window
         // is not a LanSub counter.
         if (!Session.Config.LicenseOnlineSyncEnabled
             || !Session.Config.CloudAutoUploadEnabled
-            || Session.Config.SystemMode == SystemMode.LanSub)
+            || Session.Config.SystemMode == SystemMode.CounterClient)
         {
             return;
         }

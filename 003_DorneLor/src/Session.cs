@@ -56,11 +56,11 @@ public static class Session
     public static LoyaltyService Loyalty => Services!.GetRequiredService<LoyaltyService>();
 
     public static bool MedicineEnabled =>
-        Config.BusinessType is BusinessType.Pharmacy or BusinessType.Hospital;
+        Config.BusinessType is BusinessType.MedicineShop or BusinessType.BothMedicineAndGrocery;
 
     public static bool StockEnabled => Config.StockMode.TracksStock();
-    public static bool RequireStock => Config.StockMode == StockMode.NoInvoiceBeforeStock;
-    public static bool IsTailor => Config.BusinessType == BusinessType.TailoringShop;
+    public static bool RequireStock => Config.StockMode == StockMode.NotAllowed;
+    public static bool IsTailor => Config.BusinessType == BusinessType.TailorShop;
     public static bool EInvoiceOn => EInvoiceService.IsActive(Config);
     public static bool OnlineSyncOn => Config.LicenseOnlineSyncEnabled;
     /// <summary>
@@ -125,7 +125,7 @@ public static class Session
     {
         const int defaultHjPort = 5050;
         // Only Server or StandAlone hosts the LAN server. Any other mode just records a hint.
-        if (Config.SystemMode is not (SystemMode.Server or SystemMode.StandAlone))
+        if (Config.SystemMode is not (SystemMode.MainServer or SystemMode.SingleCounter))
         {
             LanStartHint = $"LAN off — mode is {Config.SystemMode}. Use Server or Single PC on the shop server.";
             return;

@@ -24,7 +24,7 @@ public class LanTests
         Assert.True(host.IsListening, PosLanServerHost.LastStartError);
         Assert.Contains("\"lanEngine\":3", LanRawHttp.Get("127.0.0.1", port, "/api/lan/ping").Body);
 
-        counter.Configure(c => { c.SystemMode = SystemMode.Counter; c.ServerIp = "127.0.0.1"; c.ApiPort = port; c.CounterName = "C2"; });
+        counter.Configure(c => { c.SystemMode = SystemMode.CounterClient; c.ServerIp = "127.0.0.1"; c.ApiPort = port; c.CounterName = "C2"; });
         var cfg = counter.Get<SetupService>().GetConfiguration();
         var pulled = LanSyncClient.PullCatalog(cfg, counter.Factory);
         Assert.True(pulled.Success, pulled.Message);
@@ -36,7 +36,7 @@ public class LanTests
         Assert.Equal(13m, counter.Get<StockService>().GetAllStockRows(null, false, false).Single().Balance);
         Assert.Single(db.Sales);
         Assert.Equal("G-1", db.Purchases.Single().InvoiceNo);
-        Assert.Equal(SystemMode.Counter, db.Configurations.Single().SystemMode);
+        Assert.Equal(SystemMode.CounterClient, db.Configurations.Single().SystemMode);
         // A counter sale is taken only from a counter activated under the server's licence.
         var sale = $"{{\"counterMac\":\"AABBCCDDEEFF\",\"invoiceNo\":\"X-1\",\"lines\":[{{\"itemId\":{item},\"qty\":1}}]}}";
         Assert.Contains("Counter MAC not registered", LanRawHttp.PostJson("127.0.0.1", port, "/api/lan/sync/sale", sale).Body);
@@ -49,7 +49,7 @@ public class LanTests
         using var server = new TestDb();
         using var counter = new TestDb();
         var port = TestDb.FreePort();
-        server.Configure(c => c.SystemMode = SystemMode.Counter);
+        server.Configure(c => c.SystemMode = SystemMode.CounterClient);
         using var host = server.Get<PosLanServerHost>();
         host.Start(port);
 
@@ -58,7 +58,7 @@ public class LanTests
         Assert.Contains("This PC is not the shop server.", LanRawHttp.Get("127.0.0.1", port, "/api/lan/sync/catalog").Body);
         Assert.Contains("Server license is not active.", LanRawHttp.PostJson("127.0.0.1", port, "/api/license/counter/activate", "{}").Body);
 
-        counter.Configure(c => { c.SystemMode = SystemMode.Counter; c.ServerIp = "127.0.0.1"; c.ApiPort = port; });
+        counter.Configure(c => { c.SystemMode = SystemMode.CounterClient; c.ServerIp = "127.0.0.1"; c.ApiPort = port; });
         var cfg = counter.Get<SetupService>().GetConfiguration();
         Assert.Equal("This PC is not the shop server.", LanSyncClient.PullCatalog(cfg, counter.Factory).Message);
         host.Dispose();

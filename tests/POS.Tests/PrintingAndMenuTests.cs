@@ -26,17 +26,17 @@ public class PrintingAndMenuTests
         var setup = t.Get<SetupService>();
         List<string> Slugs(BusinessType type)
         {
-            setup.SaveInitialConfiguration(type, StockMode.Allowed, SystemMode.Single, null, "Front", null, null);
+            setup.SaveInitialConfiguration(type, StockMode.Allowed, SystemMode.SingleCounter, null, "Front", null, null);
             Session.RefreshSettings();
             return MenuCatalog.Build(Session.MenuCatalogOptions()).Select(x => x.Slug).ToList();
         }
 
-        var tailor = Slugs(BusinessType.TailoringShop);
+        var tailor = Slugs(BusinessType.TailorShop);
         Assert.Contains("tailor-order", tailor);
         Assert.DoesNotContain("expiry", tailor);
         Assert.DoesNotContain("cloud-sync", tailor);
         Assert.DoesNotContain("e-invoice", tailor);
-        var pharmacy = Slugs(BusinessType.Pharmacy);
+        var pharmacy = Slugs(BusinessType.MedicineShop);
         Assert.Contains("expiry", pharmacy);
         Assert.Contains("generic", pharmacy);
         Assert.DoesNotContain("tailor-order", pharmacy);

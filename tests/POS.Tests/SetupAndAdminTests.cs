@@ -16,15 +16,15 @@ public class SetupAndAdminTests
         var setup = t.Get<SetupService>();
         Assert.False(setup.GetConfiguration().Initialized);
 
-        Assert.Equal("Enter the server PC's IP address.", setup.SaveInitialConfiguration(BusinessType.MedicineShop, StockMode.NotAllowed, SystemMode.Counter, " ", "C2", null, null).Message);
-        Assert.True(setup.SaveInitialConfiguration(BusinessType.MedicineShop, StockMode.NotAllowed, SystemMode.Single, "", "Front", "Bangladesh", " dhk1 ", "Dhaka").Success);
+        Assert.Equal("Enter the server PC's IP address.", setup.SaveInitialConfiguration(BusinessType.MedicineShop, StockMode.NotAllowed, SystemMode.CounterClient, " ", "C2", null, null).Message);
+        Assert.True(setup.SaveInitialConfiguration(BusinessType.MedicineShop, StockMode.NotAllowed, SystemMode.SingleCounter, "", "Front", "Bangladesh", " dhk1 ", "Dhaka").Success);
         Assert.Equal("Enter the shop name.", setup.SaveShop(new Company { ShopName = " " }).Message);
         Assert.True(setup.SaveShop(new Company { ShopName = " Green Pharmacy ", NextInvoiceNo = 500, VatEnabled = true, VatPercent = 5 }).Success);
 
         var cfg = setup.GetConfiguration();
         Assert.True(cfg.Initialized && cfg.ShopSetupDone);
-        Assert.Equal(BusinessType.Pharmacy, cfg.BusinessType);
-        Assert.Equal(StockMode.NoInvoiceBeforeStock, cfg.StockMode);
+        Assert.Equal(BusinessType.MedicineShop, cfg.BusinessType);
+        Assert.Equal(StockMode.NotAllowed, cfg.StockMode);
         Assert.Equal("DHK1", cfg.LicenseLocationCode);
         Assert.Equal("Front", Assert.Single(t.Get<AdminService>().Counters()).CounterName);
         Assert.Equal(("Green Pharmacy", 500), (setup.GetCompany().ShopName, setup.GetCompany().NextInvoiceNo));

@@ -32,7 +32,7 @@ public static class SlipPrint
         return new ReceiptPrintJob
         {
             PrinterName = pr?.PrinterName,
-            PaperMm = pr?.PaperSize == PaperSizeMm.mm58 ? 58 : 80,
+            PaperMm = pr?.PaperSize == PaperSizeMm.Mm58 ? 58 : 80,
             ShopName = c.ShopName,
             Address = c.Address,
             Mobile = c.Mobile,

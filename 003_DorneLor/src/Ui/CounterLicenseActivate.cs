@@ -19,7 +19,7 @@ public static class CounterLicenseActivate
     public static ServerLicenseInfo? TryFetchShopFromServer()
     {
         Session.RefreshSettings();
-        if (Session.Config.SystemMode != POS.Core.Enums.SystemMode.Counter)
+        if (Session.Config.SystemMode != POS.Core.Enums.SystemMode.CounterClient)
             return new ServerLicenseInfo { Success = false, Message = "Not counter mode." };
 
         var host = Session.Config.ServerIp?.Trim();
@@ -49,7 +49,7 @@ public static class CounterLicenseActivate
     public static ServiceResult Run(string name, string mobile, bool confirmNewShopWipe = false)
     {
         Session.RefreshSettings();
-        if (Session.Config.SystemMode != POS.Core.Enums.SystemMode.Counter)
+        if (Session.Config.SystemMode != POS.Core.Enums.SystemMode.CounterClient)
         {
             if (string.IsNullOrWhiteSpace(name)) return ServiceResult.Fail("Enter customer name.");
             if (string.IsNullOrWhiteSpace(mobile)) return ServiceResult.Fail("Enter mobile number.");

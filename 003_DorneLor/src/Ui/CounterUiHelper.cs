@@ -7,7 +7,7 @@ namespace DorneLor.Ui;
 
 public static class CounterUiHelper
 {
-    public static bool IsCounter => Session.Config.SystemMode == SystemMode.Counter;
+    public static bool IsCounter => Session.Config.SystemMode == SystemMode.CounterClient;
 
     public static bool ConfirmExit(System.Windows.Window? owner = null)
     {

@@ -31,11 +31,11 @@ public partial class InitialConfigWindow : Window
         (cfg.StockMode == StockMode.NotAllowed ? StockNotAllow : StockAllow).IsChecked = true;
         // Before the first save, the stored SystemMode is ignored and the form starts in Single
         // mode.
-        var mode = cfg.Initialized ? cfg.SystemMode : SystemMode.Single;
+        var mode = cfg.Initialized ? cfg.SystemMode : SystemMode.SingleCounter;
         (mode switch
         {
-            SystemMode.Server => ModeServer,
-            SystemMode.Counter => ModeCounter,
+            SystemMode.MainServer => ModeServer,
+            SystemMode.CounterClient => ModeCounter,
             _ => ModeSingle
         }).IsChecked = true;
         // A blank branch code falls back to MAIN, the code the hints give for the first branch.
@@ -94,9 +94,9 @@ public partial class InitialConfigWindow : Window
             : BizAccessories.IsChecked == true ? BusinessType.AccessoriesShop
             : BusinessType.GeneralGrocery);
         var stock = StockNotAllow.IsChecked == true ? StockMode.NotAllowed : StockMode.Allowed;
-        var mode = ModeServer.IsChecked == true ? SystemMode.Server
-            : ModeCounter.IsChecked == true ? SystemMode.Counter
-            : SystemMode.Single;
+        var mode = ModeServer.IsChecked == true ? SystemMode.MainServer
+            : ModeCounter.IsChecked == true ? SystemMode.CounterClient
+            : SystemMode.SingleCounter;
         // A disabled box keeps its text, so server IP and counter name are passed in every mode.
         var r = Session.Setup.SaveInitialConfiguration(bt, stock, mode, ServerIpBox.Text, CounterBox.Text, null,
             LocationCodeBox.Text, LocationNameBox.Text);

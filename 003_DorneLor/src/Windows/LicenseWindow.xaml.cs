@@ -28,7 +28,7 @@ namespace DorneLor.Windows
             // only in SingleCounter and PcServer modes.
             Session.StartLanServerHostIfNeeded();
             if (!string.IsNullOrWhiteSpace(Session.LanStartHint) &&
-                (Session.Config.SystemMode == SystemMode.SingleCounter || Session.Config.SystemMode == SystemMode.PcServer))
+                (Session.Config.SystemMode == SystemMode.SingleCounter || Session.Config.SystemMode == SystemMode.MainServer))
             {
                 IntroText.Text = Session.LanStartHint + "\n\n" + IntroText.Text;
             }

@@ -98,7 +98,7 @@ public partial class LoginWindow : Window
         // Forgot password appears only for the owner, only when a password is set, and never in
         // LocalNetwork mode.
         ForgotButton.Visibility = needs && (Selected?.IsOwner ?? false)
-                                  && Session.Config.SystemMode != POS.Core.Enums.SystemMode.LocalNetwork
+                                  && Session.Config.SystemMode != POS.Core.Enums.SystemMode.CounterClient
             ? Visibility.Visible
             : Visibility.Collapsed;
         // Cleared on every user change so a typed password never carries over to another user.

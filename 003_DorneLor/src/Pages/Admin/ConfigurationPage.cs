@@ -28,24 +28,24 @@ public partial class ConfigurationPage : UserControl
         // Business type
         RadioButton bizBtn = cfg.BusinessType switch
         {
-            BusinessType.Restaurant => BizRestaurant,
-            BusinessType.Medicine => BizMedicine,
-            BusinessType.Both => BizBoth,
-            BusinessType.Tailor => BizTailor,
-            BusinessType.Accessories => BizAccessories,
+            BusinessType.RestaurantCafe => BizRestaurant,
+            BusinessType.MedicineShop => BizMedicine,
+            BusinessType.BothMedicineAndGrocery => BizBoth,
+            BusinessType.TailorShop => BizTailor,
+            BusinessType.AccessoriesShop => BizAccessories,
             _ => BizGeneral
         };
         bizBtn.IsChecked = true;
 
         // Stock mode
-        if (cfg.StockMode == StockMode.NotAllow) StockNotAllow.IsChecked = true;
+        if (cfg.StockMode == StockMode.NotAllowed) StockNotAllow.IsChecked = true;
         else StockAllow.IsChecked = true;
 
         // System mode
         RadioButton modeBtn = cfg.SystemMode switch
         {
-            SystemMode.ServerMode => ModeServer,
-            SystemMode.CounterMode => ModeCounter,
+            SystemMode.MainServer => ModeServer,
+            SystemMode.CounterClient => ModeCounter,
             _ => ModeSingle
         };
         // Checking this button raises Mode_Changed right away, before ServerIpBox is filled on the
@@ -95,12 +95,12 @@ public partial class ConfigurationPage : UserControl
         // This uses the saved mode, not the radio buttons, so the status line keeps describing the
         // saved setup until Save succeeds.
         var mode = Session.Config.SystemMode;
-        if (mode is SystemMode.SingleMode or SystemMode.ServerMode)
+        if (mode is SystemMode.SingleCounter or SystemMode.MainServer)
         {
             LanStatusText.Text = LanStatusHelper.ServerLanSummary();
             LanStatusText.Foreground = new SolidColorBrush(Color.FromRgb(55, 65, 81));
         }
-        else if (mode == SystemMode.CounterMode)
+        else if (mode == SystemMode.CounterClient)
         {
             LanStatusText.Text = LanStatusHelper.CounterServerPingSummary(ServerIpBox?.Text?.Trim());
             LanStatusText.Foreground = new SolidColorBrush(Color.FromRgb(55, 65, 81));
@@ -172,10 +172,10 @@ public partial class ConfigurationPage : UserControl
         var mode = CurrentMode();
         // CurrentMode only returns these three values, so the panel is always visible. Only the
         // server and counter parts inside it switch.
-        bool lan = mode is SystemMode.SingleMode or SystemMode.ServerMode or SystemMode.CounterMode;
+        bool lan = mode is SystemMode.SingleCounter or SystemMode.MainServer or SystemMode.CounterClient;
         LanFirewallPanel.Visibility = lan ? Visibility.Visible : Visibility.Collapsed;
 
-        bool onCounter = mode == SystemMode.CounterMode;
+        bool onCounter = mode == SystemMode.CounterClient;
         if (LanPanelTitle != null)
             LanPanelTitle.Text = onCounter ? "Counter PC — LAN setup" : "LAN / Private network (server PC)";
         if (ServerLanButtons != null) ServerLanButtons.Visibility = onCounter ? Visibility.Collapsed : Visibility.Visible;
@@ -246,7 +246,7 @@ public partial class ConfigurationPage : UserControl
     {
         if (ServerIpBox == null) return;
         var mode = CurrentMode();
-        bool counter = mode == SystemMode.CounterMode;
+        bool counter = mode == SystemMode.CounterClient;
         // In Server mode the IP box is read-only, so Save keeps whatever was loaded: the stored
         // IP, the first local IPv4 address, or the fixed fallback.
         ServerIpBox.IsEnabled = counter;
@@ -254,18 +254,18 @@ public partial class ConfigurationPage : UserControl
 
         HintText.Text = mode switch
         {
-            SystemMode.ServerMode => "This PC is the main shop. Other counters will use this IP. This PC IP: " + (LocalIp() ?? "—") + ". Item/sale data stays here.",
-            SystemMode.CounterMode => "This PC is a counter. Enter the Server PC IP. Live shared stock/sales needs the server app running on that PC.",
+            SystemMode.MainServer => "This PC is the main shop. Other counters will use this IP. This PC IP: " + (LocalIp() ?? "—") + ". Item/sale data stays here.",
+            SystemMode.CounterClient => "This PC is a counter. Enter the Server PC IP. Live shared stock/sales needs the server app running on that PC.",
             _ => "Single PC = one computer, all data on this PC. You can change to Server later from this screen. Old items and sales stay."
         };
     }
 
     private SystemMode CurrentMode()
     {
-        if (ModeServer.IsChecked == true) return SystemMode.ServerMode;
-        if (ModeCounter.IsChecked == true) return SystemMode.CounterMode;
+        if (ModeServer.IsChecked == true) return SystemMode.MainServer;
+        if (ModeCounter.IsChecked == true) return SystemMode.CounterClient;
         // If no mode button is checked, Single PC is assumed.
-        return SystemMode.SingleMode;
+        return SystemMode.SingleCounter;
     }
 
     // -------- Save --------
@@ -290,7 +290,7 @@ public partial class ConfigurationPage : UserControl
         var mode = CurrentMode();
         // The IP box is prefilled in the constructor, so this check only fails if the user cleared
         // it in Counter mode.
-        if (mode is SystemMode.ServerMode or SystemMode.CounterMode &&
+        if (mode is SystemMode.MainServer or SystemMode.CounterClient &&
             string.IsNullOrWhiteSpace(ServerIpBox.Text))
         {
             MessageText.Text = "Server IP is required for Server or Counter mode.";
@@ -298,18 +298,18 @@ public partial class ConfigurationPage : UserControl
             return;
         }
 
-        var business = BizRestaurant.IsChecked == true ? BusinessType.Restaurant
-            : BizMedicine.IsChecked == true ? BusinessType.Medicine
-            : BizBoth.IsChecked == true ? BusinessType.Both
-            : BizTailor.IsChecked == true ? BusinessType.Tailor
-            : BizAccessories.IsChecked == true ? BusinessType.Accessories
-            : BusinessType.General;
-        var stock = StockNotAllow.IsChecked == true ? StockMode.NotAllow : StockMode.Allow;
+        var business = BizRestaurant.IsChecked == true ? BusinessType.RestaurantCafe
+            : BizMedicine.IsChecked == true ? BusinessType.MedicineShop
+            : BizBoth.IsChecked == true ? BusinessType.BothMedicineAndGrocery
+            : BizTailor.IsChecked == true ? BusinessType.TailorShop
+            : BizAccessories.IsChecked == true ? BusinessType.AccessoriesShop
+            : BusinessType.GeneralGrocery;
+        var stock = StockNotAllow.IsChecked == true ? StockMode.NotAllowed : StockMode.Allowed;
         var country = CountryBox.SelectedItem as string ?? "Bangladesh";
 
         // The branch code box is shown only on counters. Other modes keep the stored location code
         // unchanged.
-        string branchCode = mode == SystemMode.CounterMode
+        string branchCode = mode == SystemMode.CounterClient
             ? (string.IsNullOrWhiteSpace(BranchCodeBox.Text) ? "MAIN" : BranchCodeBox.Text.Trim())
             : Session.Config.LicenseLocationCode;
 
@@ -326,7 +326,7 @@ public partial class ConfigurationPage : UserControl
         NowText.Text = $"Now: {business.Business()}  ·  {stock.Stock()}  ·  {mode.System()}";
         ToggleEinvoiceCard();
         UpdateLanFirewallPanel();
-        if (mode is SystemMode.SingleMode or SystemMode.ServerMode)
+        if (mode is SystemMode.SingleCounter or SystemMode.MainServer)
             Session.StartLanServerHostIfNeeded();
         if (Window.GetWindow(this) is MainWindow win)
             win.RefreshPages();

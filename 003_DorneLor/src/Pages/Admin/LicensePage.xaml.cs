@@ -44,7 +44,7 @@ public partial class LicensePage : UserControl
     void RefreshOnlineSyncHint()
     {
         // Counter never talks to the cloud — uses LAN to shop server instead.
-        if (Session.Config.SystemMode == SystemMode.Counter)
+        if (Session.Config.SystemMode == SystemMode.CounterClient)
         {
             OnlineSyncHintText.Text =
                 $"Counter PC — Activate uses server at {Session.Config.ServerIp ?? "?"}:{Session.Config.ApiPort} (LAN), not admin.license-server.example. " +
@@ -174,7 +174,7 @@ public partial class LicensePage : UserControl
     {
         var mobile = MobileBox.Text;
         // Counter PCs skip the shop-switch confirmation and pass false to Run.
-        var shopSwitch = Session.Config.SystemMode != SystemMode.Counter;
+        var shopSwitch = Session.Config.SystemMode != SystemMode.CounterClient;
         if (shopSwitch && !ShopSwitchConfirm.ConfirmIfNeeded(mobile)) return;
 
         var r = CounterLicenseActivate.Run(NameBox.Text, mobile, shopSwitch);

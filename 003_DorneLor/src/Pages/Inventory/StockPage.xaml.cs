@@ -39,7 +39,7 @@ public partial class StockPage : UserControl
         {
             // In client mode the catalog is synced from the server on every load, before the first
             // query.
-            if (Session.Config.SystemMode == SystemMode.Client)
+            if (Session.Config.SystemMode == SystemMode.CounterClient)
                 CounterLanCatalog.SyncAllFromServer();
             Reload();
         };

@@ -59,7 +59,7 @@ public partial class PurchaseHistoryPage : UserControl
     private void Reload()
     {
         // On a networked counter, every reload syncs from the server before reading.
-        if (Session.Config.SystemMode == SystemMode.CounterLan)
+        if (Session.Config.SystemMode == SystemMode.CounterClient)
             CounterLanCatalog.SyncAllFromServer();
 
         // A cleared picker falls back to the same 30-day window the constructor sets.

@@ -54,7 +54,7 @@ public partial class SalePosPage : UserControl
     public void LoadHeld(int saleId)
     {
         var sale = Session.Sales.GetSale(saleId);
-        if (sale == null || sale.Status != SaleStatus.Held)
+        if (sale == null || sale.Status != SaleStatus.Hold)
         {
             Show("Held sale not found.", false);
             return;

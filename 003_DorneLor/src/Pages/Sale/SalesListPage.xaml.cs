@@ -42,15 +42,15 @@ public partial class SalesListPage : UserControl
     {
         // Only history mode on a CounterLan system pulls from the server first, before the sales
         // are queried.
-        if (_mode == "history" && Session.Config.SystemMode == SystemMode.CounterLan)
+        if (_mode == "history" && Session.Config.SystemMode == SystemMode.CounterClient)
             CounterLanCatalog.SyncAllFromServer();
 
         // Held mode filters to Held, return mode filters to Final, and any other mode passes a
         // null status.
         var status = _mode == "held"
-            ? (SaleStatus?)SaleStatus.Held
+            ? (SaleStatus?)SaleStatus.Hold
             : _mode == "return"
-                ? SaleStatus.Final
+                ? SaleStatus.Complete
                 : null;
         // Held mode ignores the date pickers, which is why they are collapsed in the constructor.
         var from = _mode == "held" ? (DateTime?)null : FromBox.SelectedDate;
@@ -81,7 +81,7 @@ public partial class SalesListPage : UserControl
     /// </summary>
     private static (decimal paid, decimal due) HeldPaidDue(POS.Core.Entities.Sale sale)
     {
-        if (sale.Status != POS.Core.Enums.SaleStatus.Held)
+        if (sale.Status != POS.Core.Enums.SaleStatus.Hold)
             return (sale.Paid, Math.Max(0m, sale.GrandTotal - sale.Paid));
 
         var paid = sale.Paid;
@@ -162,7 +162,7 @@ public partial class SalesListPage : UserControl
         {
             var held = Session.Sales.GetSale(row.SaleId);
             // The sale may no longer be held since the list loaded. Reloading drops the stale row.
-            if (held == null || held.Status != POS.Core.Enums.SaleStatus.Held)
+            if (held == null || held.Status != POS.Core.Enums.SaleStatus.Hold)
             {
                 MessageText.Text = "Held sale not found.";
                 MessageText.Foreground = new SolidColorBrush(Color.FromRgb(185, 28, 28));
@@ -215,7 +215,7 @@ public partial class SalesListPage : UserControl
         var amounts = HeldPaidDue(sale);
         var paid = amounts.paid;
         var due = amounts.due;
-        var isHeld = sale.Status == POS.Core.Enums.SaleStatus.Held;
+        var isHeld = sale.Status == POS.Core.Enums.SaleStatus.Hold;
         return new ReceiptPrintJob
         {
             PrinterName = printer?.PrinterName,
