@@ -31,7 +31,7 @@ public class SaleServiceTests
         var r = t.Get<SaleService>().Checkout(TwoLines(a, b));
 
         Assert.True(r.Success, r.Message);
-        Assert.Equal($"IN-{DateTime.Now:yy}-C1-0000001", r.No);
+        Assert.Equal($"IN-{DateTime.Now:yy}-C1-0000001", r.Reference);
         var sale = t.Get<SaleService>().GetSale(r.Id)!;
         Assert.Equal(130m, sale.GrandTotal);
         Assert.Equal(200m, sale.Paid);
@@ -42,7 +42,7 @@ public class SaleServiceTests
         using var db = t.Db();
         Assert.Equal(8m, db.ItemBatches.Single().Qty);
         Assert.Equal(3m, db.StockTransactions.Where(x => x.TransactionType == TransactionType.Sale).Select(x => x.QtyOut).ToList().Sum());
-        Assert.Equal(2, t.Get<SaleService>().Checkout(TwoLines(a, b)).No![^1] - '0');
+        Assert.Equal(2, t.Get<SaleService>().Checkout(TwoLines(a, b)).Reference![^1] - '0');
     }
 
     [Fact]
@@ -84,7 +84,7 @@ public class SaleServiceTests
         var done = sales.CompleteHeldSale(held.Id, new SaleRequest { PaymentMethod = PaymentMethod.Card, Discount = 10, Paid = 150 });
 
         Assert.True(done.Success, done.Message);
-        Assert.Equal(held.No, done.No);
+        Assert.Equal(held.Reference, done.Reference);
         var sale = sales.GetSale(held.Id)!;
         Assert.Equal(SaleStatus.Complete, sale.Status);
         Assert.Equal(120m, sale.GrandTotal);
@@ -109,7 +109,7 @@ public class SaleServiceTests
         request.Lines.RemoveAt(1);
         var done = sales.Checkout(request);
 
-        Assert.Equal((held.Id, held.No), (done.Id, done.No));
+        Assert.Equal((held.Id, held.Reference), (done.Id, done.Reference));
         Assert.Empty(sales.GetSales(status: SaleStatus.Hold));
         var sale = Assert.Single(sales.GetSales(status: SaleStatus.Complete));
         Assert.Equal((1, 100m), (sale.Details.Count, sale.GrandTotal));

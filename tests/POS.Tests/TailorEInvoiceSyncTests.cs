@@ -85,7 +85,7 @@ public class TailorEInvoiceSyncTests
         var model = einvoice.GetPrintModel(first.Id)!;
         Assert.True(model.ShowQr);
         Assert.Equal(("Uploaded", 10m), (model.StatusLabel, model.GrandTotal));
-        Assert.Contains(first.No!, einvoice.ExportCsv(null, null, null, null));
+        Assert.Contains(first.Reference!, einvoice.ExportCsv(null, null, null, null));
     }
 
     [Fact]

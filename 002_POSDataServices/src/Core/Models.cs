@@ -7,12 +7,11 @@ public class ServiceResult
     public bool Success { get; init; }
     public string Message { get; init; } = "";
     public int Id { get; init; }
-    public string? No { get; init; }
-    /// <summary>The saved document's number, as the purchase pages call it.</summary>
-    public string? Reference => No;
+    /// <summary>The saved document's number.</summary>
+    public string? Reference { get; init; }
 
-    public static ServiceResult Ok(string message = "Saved.", int id = 0, string? no = null)
-        => new() { Success = true, Message = message, Id = id, No = no };
+    public static ServiceResult Ok(string message = "Saved.", int id = 0, string? reference = null)
+        => new() { Success = true, Message = message, Id = id, Reference = reference };
 
     public static ServiceResult Fail(string message) => new() { Success = false, Message = message };
 }

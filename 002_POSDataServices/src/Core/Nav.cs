@@ -9,10 +9,7 @@ public sealed class MenuCatalogOptions
     public bool OnlineSync { get; init; }
 }
 
-public sealed record MenuEntry(string ModuleKey, string Slug, string Title)
-{
-    public string LegacyPermission => ModuleKey;
-}
+public sealed record MenuEntry(string ModuleKey, string Slug, string Title);
 
 /// <summary>Every menu page, grouped by module in display order, kept to the pages the shop's switches allow.</summary>
 public static class MenuCatalog

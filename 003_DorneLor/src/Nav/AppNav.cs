@@ -32,7 +32,7 @@ public static class AppNav
     public static IReadOnlyList<NavPage> Pages(string module) =>
         MenuCatalog.Build(Session.MenuCatalogOptions())
                    .Where(x => string.Equals(x.ModuleKey, module, StringComparison.OrdinalIgnoreCase))
-                   .Select(x => new NavPage(x.Title, x.LegacyPermission, x.Slug))
+                   .Select(x => new NavPage(x.Title, x.ModuleKey, x.Slug))
                    .ToList();
 
     /// <summary>Pages the current user may see in this module.</summary>

@@ -51,7 +51,7 @@ public partial class TailorOrderPage : UserControl
             CreatedBy = Session.CurrentUser?.UserId,
         };
         var result = Session.Tailor.SaveOrder(order, _fields, _options);
-        MessageText.Text = result.Success ? $"{result.Message} {result.No}" : result.Message;
+        MessageText.Text = result.Success ? $"{result.Message} {result.Reference}" : result.Message;
         MessageText.Foreground = new SolidColorBrush(result.Success ? Color.FromRgb(15, 118, 110) : Color.FromRgb(185, 28, 28));
         if (!result.Success) return;
         _savedOrderId = result.Id;
