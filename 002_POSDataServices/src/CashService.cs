@@ -20,7 +20,7 @@ public sealed class CashService
         EnsureDay(db, branch, day);
         // EnsureDay has just guaranteed this row exists.
         var row = GetDayRow(db, branch, day)!;
-        var net = ComputeTodayNet(db, branch, day);
+        var net = ComputeDayNet(db, branch, day);
         var closing = row.OpeningAmount + net;
         row.ClosingAmount = closing;
         db.SaveChanges();
@@ -67,7 +67,7 @@ public sealed class CashService
                         && x.MovementDate >= day && x.MovementDate < next)
             .Select(x => x.Amount).ToList().Sum();
 
-        var closing = opening + ComputeTodayNet(db, branch, day);
+        var closing = opening + ComputeDayNet(db, branch, day);
         var lines = new List<DailyCashBookLine>
         {
             new() { Section = "Opening", Label = "Cash opening (carry forward)", Amount = opening },
@@ -135,7 +135,7 @@ public sealed class CashService
             IsSystem = false
         };
         db.CashMovements.Add(movement);
-        // The movement must be saved first: ComputeTodayNet queries the database untracked and
+        // The movement must be saved first: ComputeDayNet queries the database untracked and
         // would not see an unsaved row.
         db.SaveChanges();
         // Only the movement's own day is refreshed. Rows for later days keep their stored opening.
@@ -158,7 +158,7 @@ public sealed class CashService
             day = DateTime.Today;
         EnsureDay(db, branch, day);
         var row = GetDayRow(db, branch, day)!;
-        var net = ComputeTodayNet(db, branch, day);
+        var net = ComputeDayNet(db, branch, day);
         var closing = row.OpeningAmount + net;
         row.ClosingAmount = closing;
         db.SaveChanges();
@@ -197,7 +197,7 @@ public sealed class CashService
         var yesterday = day.AddDays(-1);
         var yRow = GetDayRow(db, branch, yesterday);
         if (yRow is not null)
-            yRow.ClosingAmount = yRow.OpeningAmount + ComputeTodayNet(db, branch, yesterday);
+            yRow.ClosingAmount = yRow.OpeningAmount + ComputeDayNet(db, branch, yesterday);
 
         var today = GetDayRow(db, branch, day);
         // Once a day's row exists its OpeningAmount is never changed here, even if yesterday's
@@ -239,7 +239,7 @@ public sealed class CashService
     {
         EnsureDay(db, branch, day);
         var row = GetDayRow(db, branch, day)!;
-        var net = ComputeTodayNet(db, branch, day);
+        var net = ComputeDayNet(db, branch, day);
         row.ClosingAmount = row.OpeningAmount + net;
     }
 
@@ -248,7 +248,7 @@ public sealed class CashService
     /// 100 − supplier 300 − expenses 50 − owner out 150 = 300. With opening 1,000 that gives
     /// closing 1,300.
     /// </summary>
-    private static decimal ComputeTodayNet(PosDbContext db, string branch, DateTime day)
+    private static decimal ComputeDayNet(PosDbContext db, string branch, DateTime day)
     {
         day = day.Date;
         var next = day.AddDays(1);

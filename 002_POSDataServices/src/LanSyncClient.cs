@@ -21,11 +21,10 @@ public static class LanSyncClient
 
     private static HttpClient CreateHttp()
     {
-        var h = new HttpClient(new HttpClientHandler { UseProxy = false, Proxy = null })
+        return new HttpClient(new HttpClientHandler { UseProxy = false, Proxy = null })
         {
             Timeout = TimeSpan.FromSeconds(45)
         };
-        return h;
     }
 
     public static ServiceResult PullCatalog(AppConfiguration config, IDbContextFactory<PosDbContext> factory)
@@ -54,10 +53,9 @@ public static class LanSyncClient
             var raw = LanRawHttp.Get(serverIp, port, "/api/lan/sync/catalog");
             if (raw.Ok && !string.IsNullOrWhiteSpace(raw.Body))
             {
-                var svc = new LanSyncService(factory);
                 // The apply result is returned as is, even a failure, so no further port is tried
                 // once a body has arrived.
-                return svc.ApplyCatalogFromJson(raw.Body, config);
+                return new LanSyncService(factory).ApplyCatalogFromJson(raw.Body, config);
             }
 
             lastErr = raw.Error ?? "Catalog download failed.";
@@ -81,8 +79,7 @@ public static class LanSyncClient
                     continue;
                 }
 
-                var httpSvc = new LanSyncService(factory);
-                return httpSvc.ApplyCatalogFromJson(text, config);
+                return new LanSyncService(factory).ApplyCatalogFromJson(text, config);
             }
             catch (Exception ex)
             {
@@ -128,7 +125,7 @@ public static class LanSyncClient
                     continue;
                 }
 
-                return LanSyncService.ParseDashboardJsonStatic(text);
+                return LanSyncService.ParseDashboardJson(text);
             }
             catch
             {
@@ -194,8 +191,7 @@ public static class LanSyncClient
                 continue;
             }
 
-            var svc = new LanSyncService(factory);
-            return svc.ApplySalesHistoryFromJson(raw.Body);
+            return new LanSyncService(factory).ApplySalesHistoryFromJson(raw.Body);
         }
 
         return ServiceResult.Fail("Could not download sales history from server.");
@@ -227,8 +223,7 @@ public static class LanSyncClient
                 continue;
             }
 
-            var svc = new LanSyncService(factory);
-            return svc.ApplyPurchaseHistoryFromJson(raw.Body);
+            return new LanSyncService(factory).ApplyPurchaseHistoryFromJson(raw.Body);
         }
 
         return ServiceResult.Fail("Could not download purchase history from server.");

@@ -18,9 +18,9 @@ public sealed class LanSyncService
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase
     };
 
-    private readonly Microsoft.EntityFrameworkCore.IDbContextFactory<PosDbContext> _factory;
+    private readonly IDbContextFactory<PosDbContext> _factory;
 
-    public LanSyncService(Microsoft.EntityFrameworkCore.IDbContextFactory<PosDbContext> factory)
+    public LanSyncService(IDbContextFactory<PosDbContext> factory)
     {
         _factory = factory;
     }
@@ -112,7 +112,7 @@ public sealed class LanSyncService
         db.Payments.ExecuteDelete();
     }
 
-    public static DashboardSnapshot? ParseDashboardJsonStatic(string json)
+    public static DashboardSnapshot? ParseDashboardJson(string json)
     {
         try
         {
@@ -761,7 +761,7 @@ public sealed class LanSyncService
             return counterInvoice;
 
         var suffix = !string.IsNullOrWhiteSpace(pushUid)
-            ? pushUid![..Math.Min(8, pushUid!.Length)]
+            ? pushUid[..Math.Min(8, pushUid.Length)]
             : (mac.Length >= 4 ? mac[^4..] : "CT");
         var alt = $"{counterInvoice}-CT-{suffix}";
         if (!db.Sales.Any(x => x.InvoiceNo == alt))

@@ -69,7 +69,7 @@ public sealed class ReportService
 
         // Only a LAN counter merges in the server's figures. If the fetch returns null, the local
         // snapshot is returned unchanged.
-        if (config.SystemMode != POS.Core.Enums.SystemMode.CounterClient)
+        if (config.SystemMode != SystemMode.CounterClient)
             return snapshot;
 
         var server = LanSyncClient.FetchServerDashboard(config);

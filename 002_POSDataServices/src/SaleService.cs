@@ -150,10 +150,10 @@ public sealed class SaleService
             else
             {
                 // Without a counter, NextInvoice falls back to the company-wide sequence.
-                var candidateSale = request.CounterId is int counterId
+                var counter = request.CounterId is int counterId
                     ? db.Counters.FirstOrDefault(x => x.CounterId == counterId)
                     : null;
-                invoiceNo = NextInvoice(db, company, candidateSale);
+                invoiceNo = NextInvoice(db, company, counter);
 
                 sale = new Sale
                 {
@@ -246,12 +246,12 @@ public sealed class SaleService
             var grand = Math.Round(linesSubTotal - totalDiscount + vat, 2);
 
             decimal paid;
-            decimal exchange;
+            decimal change;
             // A held sale records a deposit clamped between 0 and grand, with no change.
             if (request.Status == SaleStatus.Hold)
             {
                 paid = Math.Max(0, Math.Min(request.Paid, grand));
-                exchange = 0;
+                change = 0;
             }
             else
             {
@@ -260,7 +260,7 @@ public sealed class SaleService
                 paid = request.PaymentMethod == PaymentMethod.Credit
                     ? request.Paid
                     : Math.Max(request.Paid, grand);
-                exchange = Math.Max(0, Math.Round(paid - grand, 2));
+                change = Math.Max(0, Math.Round(paid - grand, 2));
             }
 
             sale.Discount = totalDiscount;
@@ -268,7 +268,7 @@ public sealed class SaleService
             sale.GrandTotal = grand;
             sale.Paid = paid;
             // Credit sales never record change.
-            sale.ChangeAmount = request.PaymentMethod == PaymentMethod.Credit ? 0 : exchange;
+            sale.ChangeAmount = request.PaymentMethod == PaymentMethod.Credit ? 0 : change;
 
             try
             {

@@ -59,7 +59,7 @@ public sealed partial class SyncService
         return ServiceResult.Ok($"Restored from cloud ({remote.ShopName ?? "shop"}). Restart POS if lists look empty.");
     }
 
-    public ServiceResult CanSync(AppConfiguration config, POS.Core.Entities.User? currentUser, bool upload)
+    public ServiceResult CanSync(AppConfiguration config, User? currentUser, bool upload)
     {
         if (config.SystemMode == SystemMode.CounterClient)
         {
@@ -247,7 +247,7 @@ public sealed partial class SyncService
                                ?? db.Users.FirstOrDefault(x => x.UserName == u.UserName);
                 if (existing is null)
                 {
-                    db.Users.Add(new POS.Core.Entities.User
+                    db.Users.Add(new User
                     {
                         UserId = u.LocalUserId,
                         UserName = u.UserName,
@@ -601,7 +601,7 @@ public sealed partial class SyncService
                 UnitPrice = o.UnitPrice,
                 Total = o.Total,
                 Advance = o.Advance,
-                Status = (POS.Core.Enums.TailorOrderStatus)o.Status,
+                Status = (TailorOrderStatus)o.Status,
                 Notes = o.Notes,
                 CreatedAt = o.CreatedAt,
                 ReadyAt = o.ReadyAt,

@@ -47,7 +47,7 @@ public sealed partial class SyncService
             // through to a real upload.
             if (marker.CloudLastUploadAt != null
                 && !string.IsNullOrEmpty(marker.CloudLastUploadFingerprint)
-                && ComputeLocalFingerprint(context) == marker.CloudLastUploadFingerprint!)
+                && ComputeLocalFingerprint(context) == marker.CloudLastUploadFingerprint)
             {
                 // Verify admin before short-circuiting so wrong-password
                 // protection still works even when nothing would be re-uploaded.
@@ -187,7 +187,7 @@ public sealed partial class SyncService
             })
             .ToList();
 
-        // Chunk size for the sales loop below. For example, 650 sales give chunks at offsets 0,
+        // Chunk size for the loops below. For example, 650 sales give chunks at offsets 0,
         // 300 and 600 holding 300, 300 and 50 rows.
         const int batchSize = 300;
         // Reset before any PostBatch call, so the count read in the final message starts from zero
@@ -265,7 +265,7 @@ public sealed partial class SyncService
 
         // The first request carries users, company and lookup tables together, ahead of any items
         // or transactions. If it fails, nothing else is sent.
-        var r0 = PostBatch(new
+        var masterResult = PostBatch(new
         {
             mobile,
             locationCode,
@@ -284,13 +284,13 @@ public sealed partial class SyncService
         // A failed batch returns at once, labelled with its stage. Because this happens before the
         // marker is saved, the next non-forced upload finds a changed fingerprint and sends
         // everything again.
-        if (!r0.Success) return Fail(r0, "master");
+        if (!masterResult.Success) return Fail(masterResult, "master");
 
-        // Items are sent in slices of 300. With zero items the loop body never runs and no items
+        // Items are sent in slices of batchSize. With zero items the loop body never runs and no items
         // request is made.
-        for (var i = 0; i < items.Count; i += 300)
+        for (var i = 0; i < items.Count; i += batchSize)
         {
-            var chunk = items.Skip(i).Take(300).ToList();
+            var chunk = items.Skip(i).Take(batchSize).ToList();
             var r = PostBatch(new
             {
                 mobile,
@@ -303,9 +303,9 @@ public sealed partial class SyncService
             if (!r.Success) return Fail(r, "items");
         }
 
-        for (var i = 0; i < purchases.Count; i += 300)
+        for (var i = 0; i < purchases.Count; i += batchSize)
         {
-            var pchunk = purchases.Skip(i).Take(300).ToList();
+            var pchunk = purchases.Skip(i).Take(batchSize).ToList();
             // A hash set of this chunk's purchase ids lets the filter below collect each
             // purchase's detail rows, so every purchase travels in the same request as its
             // details.
@@ -327,9 +327,9 @@ public sealed partial class SyncService
         }
 
         // Stock transactions are chunked like items. They carry no child rows.
-        for (var i = 0; i < stockTransactions.Count; i += 300)
+        for (var i = 0; i < stockTransactions.Count; i += batchSize)
         {
-            var schunk = stockTransactions.Skip(i).Take(300).ToList();
+            var schunk = stockTransactions.Skip(i).Take(batchSize).ToList();
             var r = PostBatch(new
             {
                 mobile,
@@ -365,7 +365,7 @@ public sealed partial class SyncService
         // The last request is not chunked. Returns, receipts, payments, tailor setup and orders,
         // expenses and cash records are each queried in full here and sent together in one
         // payload.
-        var r7 = PostBatch(new
+        var accountsResult = PostBatch(new
         {
             mobile,
             locationCode,
@@ -539,14 +539,14 @@ public sealed partial class SyncService
         });
         // If this final batch fails, the marker is not updated, even though all earlier batches
         // were already accepted.
-        if (!r7.Success) return Fail(r7, "accounts/tailor");
+        if (!accountsResult.Success) return Fail(accountsResult, "accounts/tailor");
 
         // This query is tracked, unlike the untracked read at the top. That lets SaveChanges below
         // write the new time and fingerprint.
         var cfg = context.Configurations.First();
         // The upload time reported by the server is preferred. When the response has none, the
         // current UTC time is used, which is a fresh reading and not the shared now.
-        cfg.CloudLastUploadAt = r7.UploadedAt ?? DateTime.UtcNow;
+        cfg.CloudLastUploadAt = accountsResult.UploadedAt ?? DateTime.UtcNow;
         // The fingerprint is computed again from the same context after all batches succeed. The
         // next non-forced upload compares against this value to decide whether it can skip.
         cfg.CloudLastUploadFingerprint = ComputeLocalFingerprint(context);
@@ -554,6 +554,6 @@ public sealed partial class SyncService
 
         // A message from the server's final response wins. Otherwise the reply states how many
         // batches _batchCount recorded.
-        return ServiceResult.Ok(r7.Message is null ? $"Uploaded to cloud ({_batchCount} batches)." : r7.Message);
+        return ServiceResult.Ok(accountsResult.Message is null ? $"Uploaded to cloud ({_batchCount} batches)." : accountsResult.Message);
     }
 }

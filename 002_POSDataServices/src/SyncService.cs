@@ -32,7 +32,7 @@ public sealed partial class SyncService
     private static ServiceResult Fail(SyncServerClient.BatchResult result, string stage)
         => ServiceResult.Fail($"Cloud upload failed ({stage}): {result.Message ?? "no answer from server"}");
 
-    /// <summary>Один экземпляр фоновой выгрузки на процесс (App + своё приложение и т.п.).</summary>
+    /// <summary>One background upload per process, whichever part of the app starts it.</summary>
     public static bool TryBeginBackgroundUpload()
         => Interlocked.CompareExchange(ref _backgroundUploadRunning, 1, 0) == 0;
 
