@@ -123,7 +123,6 @@ public static class Session
 
     public static void StartLanServerHostIfNeeded()
     {
-        const int defaultHjPort = 5050;
         // Only Server or StandAlone hosts the LAN server. Any other mode just records a hint.
         if (Config.SystemMode is not (SystemMode.MainServer or SystemMode.SingleCounter))
         {
@@ -132,7 +131,7 @@ public static class Session
         }
 
         // A port outside 1–65535, such as 0, falls back to 5050.
-        var port = Config.ApiPort is >= 1 and <= 65535 ? Config.ApiPort : defaultHjPort;
+        var port = Config.ApiPort is >= 1 and <= 65535 ? Config.ApiPort : PosLanServerHost.DefaultPort;
         try
         {
             var host = Services!.GetRequiredService<PosLanServerHost>();

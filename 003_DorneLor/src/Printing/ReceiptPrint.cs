@@ -46,7 +46,7 @@ public static class ReceiptPrint
 
     /// <summary>True when the configured printer is A4 (210mm paper).</summary>
     public static bool IsA4() =>
-        Session.Admin.Printers().FirstOrDefault(x => x.IsActive) is { } printer && (int)printer.PaperSize == 210;
+        Session.Admin.Printers().FirstOrDefault(x => x.IsActive) is { } printer && printer.PaperSize == PaperSizeMm.Mm210;
 
     public static void Print(ReceiptPrintJob job)
     {

@@ -318,10 +318,10 @@ public partial class AccountPage : UserControl
             return;
         }
 
-        List<ExpenseRow> rows2;
+        List<ExpenseRow> partyRows;
         if (_kind == "collection")
         {
-            rows2 = Session.Admin.Receipts().Select(x => new ExpenseRow
+            partyRows = Session.Admin.Receipts().Select(x => new ExpenseRow
             {
                 Date = x.Date.ToString("dd-MM-yyyy"),
                 Party = x.Customer?.CustomerName ?? "—",
@@ -331,7 +331,7 @@ public partial class AccountPage : UserControl
         }
         else
         {
-            rows2 = Session.Admin.Payments().Select(x => new ExpenseRow
+            partyRows = Session.Admin.Payments().Select(x => new ExpenseRow
             {
                 Date = x.Date.ToString("dd-MM-yyyy"),
                 Party = x.Supplier?.SupplierName ?? "—",
@@ -340,8 +340,8 @@ public partial class AccountPage : UserControl
             }).ToList();
         }
 
-        Grid.ItemsSource = rows2;
-        EmptyText.Text = rows2.Count == 0 ? "No entries yet." : "";
+        Grid.ItemsSource = partyRows;
+        EmptyText.Text = partyRows.Count == 0 ? "No entries yet." : "";
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)

@@ -225,15 +225,15 @@ public partial class ConfigurationPage : UserControl
         // Out-of-range ports fall back to 5050. For example, ApiPort 0 opens 5050 and then 5000.
         // When the configured port is 5000 itself, the second rule is skipped and only the first
         // one counts.
-        int port = Session.Config.ApiPort is >= 1 and <= 65535 ? Session.Config.ApiPort : 5050;
-        var (ok5050, msg5050) = LanFirewallHelper.AllowPrivateLanPort(port);
+        int port = Session.Config.ApiPort is >= 1 and <= 65535 ? Session.Config.ApiPort : LanSyncClient.DefaultLanPort;
+        var (portOk, portMessage) = LanFirewallHelper.AllowPrivateLanPort(port);
         var (ok5000, msg5000) = port == 5000 ? (false, "") : LanFirewallHelper.AllowPrivateLanPort(5000);
         // Success of either rule counts as success, so the message and the host start depend on at
         // least one rule being added.
-        bool ok = ok5050 || ok5000;
+        bool ok = portOk || ok5000;
         var message = ok
-            ? msg5050 + (port != 5000 ? (ok5000 ? "\n" + msg5000 : "\n(Port 5000 rule skipped or failed — use 5050 if old app still on 5000.)") : "")
-            : msg5050;
+            ? portMessage + (port != 5000 ? (ok5000 ? "\n" + msg5000 : "\n(Port 5000 rule skipped or failed — use 5050 if old app still on 5000.)") : "")
+            : portMessage;
         FirewallMessageText.Text = message;
         FirewallMessageText.Foreground = new SolidColorBrush(
             ok ? Color.FromRgb(15, 118, 110) : Color.FromRgb(185, 28, 28));

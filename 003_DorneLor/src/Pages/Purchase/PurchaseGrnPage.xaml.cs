@@ -29,7 +29,7 @@ public partial class PurchaseGrnPage : System.Windows.Controls.UserControl
     private readonly System.Collections.ObjectModel.ObservableCollection<LineView> _lines = new();
     private readonly Supplier _blank = new() { SupplierId = 0, SupplierName = "Select supplier" };
     private List<Supplier> _suppliers = new();
-    private List<POS.Core.Entities.Item> _hits = new();
+    private List<Item> _hits = new();
 
     public PurchaseGrnPage(bool vendorReturn)
     {
@@ -394,7 +394,7 @@ public partial class PurchaseGrnPage : System.Windows.Controls.UserControl
 
         if (SupplierItemsBox.IsChecked == true && GetSupplierId() <= 0)
         {
-            _hits = new List<POS.Core.Entities.Item>();
+            _hits = new List<Item>();
             ShowHits();
             Show("Select a supplier first.", false);
             return;
@@ -414,14 +414,14 @@ public partial class PurchaseGrnPage : System.Windows.Controls.UserControl
         var text = SearchBox.Text ?? "";
         if (string.IsNullOrWhiteSpace(text))
         {
-            _hits = new List<POS.Core.Entities.Item>();
+            _hits = new List<Item>();
             ShowHits();
             return;
         }
 
         if (SupplierItemsBox.IsChecked == true && GetSupplierId() <= 0)
         {
-            _hits = new List<POS.Core.Entities.Item>();
+            _hits = new List<Item>();
             ShowHits();
             Show("Select a supplier first.", false);
             return;
@@ -486,7 +486,7 @@ public partial class PurchaseGrnPage : System.Windows.Controls.UserControl
 
         if (e.Key == Key.Escape)
         {
-            _hits = new List<POS.Core.Entities.Item>();
+            _hits = new List<Item>();
             ShowHits();
             e.Handled = true;
             return;
@@ -514,7 +514,7 @@ public partial class PurchaseGrnPage : System.Windows.Controls.UserControl
         // MouseLeftButtonUp also fires on the scrollbar and on empty space. Only a click on an
         // item row picks that row; otherwise the current selection is used.
         if (System.Windows.Controls.ItemsControl.ContainerFromElement(Hits, e.OriginalSource as DependencyObject) is
-            ListBoxItem { DataContext: POS.Core.Entities.Item item })
+            ListBoxItem { DataContext: Item item })
         {
             Pick(item);
             return;
@@ -526,10 +526,10 @@ public partial class PurchaseGrnPage : System.Windows.Controls.UserControl
         }
     }
 
-    private void Pick(POS.Core.Entities.Item item)
+    private void Pick(Item item)
     {
         SearchBox.Clear();
-        _hits = new List<POS.Core.Entities.Item>();
+        _hits = new List<Item>();
         ShowHits();
         var title = _vendorReturn ? "Add to vendor return" : "Add to GRN";
         if (PurchaseLineWindow.TryAsk(Window.GetWindow(this), title, item.ItemName, 1m, item.BuyPrice, out var qty, out var buy, out var batchNo, out var expiry))

@@ -81,7 +81,7 @@ public partial class SalesListPage : UserControl
     /// </summary>
     private static (decimal paid, decimal due) HeldPaidDue(POS.Core.Entities.Sale sale)
     {
-        if (sale.Status != POS.Core.Enums.SaleStatus.Hold)
+        if (sale.Status != SaleStatus.Hold)
             return (sale.Paid, Math.Max(0m, sale.GrandTotal - sale.Paid));
 
         var paid = sale.Paid;
@@ -162,7 +162,7 @@ public partial class SalesListPage : UserControl
         {
             var held = Session.Sales.GetSale(row.SaleId);
             // The sale may no longer be held since the list loaded. Reloading drops the stale row.
-            if (held == null || held.Status != POS.Core.Enums.SaleStatus.Hold)
+            if (held == null || held.Status != SaleStatus.Hold)
             {
                 MessageText.Text = "Held sale not found.";
                 MessageText.Foreground = new SolidColorBrush(Color.FromRgb(185, 28, 28));
@@ -215,11 +215,11 @@ public partial class SalesListPage : UserControl
         var amounts = HeldPaidDue(sale);
         var paid = amounts.paid;
         var due = amounts.due;
-        var isHeld = sale.Status == POS.Core.Enums.SaleStatus.Hold;
+        var isHeld = sale.Status == SaleStatus.Hold;
         return new ReceiptPrintJob
         {
             PrinterName = printer?.PrinterName,
-            PaperMm = printer?.PaperSize == POS.Core.Enums.PaperSizeMm.Mm58 ? 58 : 80,
+            PaperMm = printer?.PaperSize == PaperSizeMm.Mm58 ? 58 : 80,
             ShopName = company.ShopName,
             Address = company.Address,
             Mobile = company.Mobile,
